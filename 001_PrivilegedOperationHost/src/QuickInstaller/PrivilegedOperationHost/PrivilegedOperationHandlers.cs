@@ -1,6 +1,6 @@
 using System.IO.Pipes;
 using System.Text.Json;
-using QuickInstaller.PrivilegedOperations;
+using QI.PrivilegedOperations;
 
 namespace QuickInstaller.PrivilegedOperationHost;
 

@@ -135,7 +135,7 @@ internal sealed partial class PrivilegedRetiredHostPruning
             {
                 foreach (var hostDirectory in hostDirectories)
                     platform.RemoveHostDirectory(hostDirectory);
-                return new(PrivilegedExecutionOutcome.Succeeded, 0);
+                return new(PrivilegedExecutionOutcome.Completed, 0);
             }
             catch (Exception exception) when (exception is ArgumentException or IOException or InvalidOperationException or NotSupportedException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)
             {
