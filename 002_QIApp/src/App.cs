@@ -2042,6 +2042,39 @@ public sealed class App : Application, IDisposable
 	}
 
 	/// <summary>
+	/// The daily-update task as Task Scheduler holds it, as the options the settings workspace
+	/// shows, and whether it needs repair.
+	/// </summary>
+	internal static (AutomaticUpdateTaskOptions Options, bool RequiresRepair) ReadAutomaticUpdateTask()
+	{
+		var runPath = AutomaticUpdateRunPath.FromApplicationDirectory(AppStartupInfo.ApplicationPath);
+		using var registration = AutomaticUpdateTaskRegistrationComposition.CreateProduction(
+			new JsonScheduledIntegrationStore(
+				Path.Combine(AppVariables.AppUserLocalStorageFolder, "scheduled-update-registration.json")),
+			new AutomaticUpdateProductIdentity("QuickInstaller", AppStartupInfo.ExecutablePath),
+			AppStartupInfo.ApplicationPath,
+			AppStartupInfo.ExecutablePath,
+			false);
+		var options = CreateInstallerAutomaticUpdateTaskOptions(
+			new InstallerSettingDeltas(null, null, null, null, null, null, null, null, false),
+			registration,
+			runPath);
+		return (options, registration.Evaluate(runPath).RequiresRepair);
+	}
+
+	/// <summary>
+	/// Applies the settings workspace's schedule changes to the owned tasks the way Setup's deltas
+	/// are applied, elevated when the tasks require it.
+	/// </summary>
+	internal static PrivilegedExecutionResult ReconcileOwnedTasks(
+		InstallerSettingDeltas deltas,
+		IPrivilegedOperationClient? privilegedOperations)
+	{
+		using var tasks = new InstallerTaskRegistrar(privilegedOperations);
+		return tasks.ReconcileInstallerTasks(deltas);
+	}
+
+	/// <summary>
 	/// Configures the tasks through the limited and elevated configurators when the
 	/// current tasks or the choices require an administrator; otherwise configures locally.
 	/// </summary>
@@ -2331,6 +2364,19 @@ public sealed class App : Application, IDisposable
 		MessageBoxExtensions.ShowErrorBox(
 			Loc.Get("Startup.EndOwnerFailed"), title);
 		return false;
+	}
+
+	/// <summary>
+	/// Releases the app's resources and completes WPF's exit, then ends the process with the exit
+	/// code, a watchdog ending it should a cleanup step hang.
+	/// </summary>
+	protected override void OnExit(ExitEventArgs e)
+	{
+		IsAppShutdownStarted = true;
+		ExecuteExitCleanup(
+			[Dispose, () => CompleteWpfExit(e)],
+			ReportExitFailure,
+			() => TerminateProcess(e.ApplicationExitCode));
 	}
 
 	protected override void OnSessionEnding(SessionEndingCancelEventArgs e)

@@ -19,6 +19,7 @@ using ZalnoRia.Core.WPF.Utils;
 using TrayIcon;
 using QI.App.Models;
 using QI.App.Presentation;
+using QI.App.UI;
 using QI.App.UI.ViewModels;
 using QI.App.UI.Logging;
 using QI.Models.Shared;

@@ -1,0 +1,50 @@
+using CommunityToolkit.Mvvm.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using QI.App.UI.Logging;
+using QI.App.UI.Services;
+using QI.App.UI.Theming;
+
+namespace QI.App.UI.ViewModels;
+
+/// <summary>
+/// Builds the client's service container once, makes it <see cref="Ioc.Default"/>, and hands the
+/// main and settings view models to the XAML, which finds this as the application resource "Locator".
+/// </summary>
+public sealed class ViewModelLocator
+{
+    private static readonly object BuildLock = new();
+
+    /// <param name="configure">Adds the registrations only the starting App knows.</param>
+    /// <param name="ipc">The single-instance lease this process owns, whose messages the main view model handles.</param>
+    public ViewModelLocator(Action<IServiceCollection> configure, ISingleInstanceIpc? ipc)
+    {
+        ArgumentNullException.ThrowIfNull(configure);
+        lock (BuildLock)
+        {
+            if (Services is not null)
+                return;
+            var services = new ServiceCollection();
+            services.AddSingleton(LogHelper.LoggerFactory);
+            services.AddSingleton(typeof(ILogger<>), typeof(Logger<>));
+            services.AddSingleton(new SettingsStorageService());
+            if (ipc is not null)
+                services.AddSingleton(ipc);
+            services.AddSingleton<IThemeManager, ThemeManager>();
+            services.AddSingleton<SettingsViewModel>();
+            services.AddSingleton<MainViewModel>();
+            configure(services);
+            Services = services.BuildServiceProvider();
+            Ioc.Default.ConfigureServices(Services);
+        }
+    }
+
+    private static IServiceProvider? Services { get; set; }
+
+    /// <summary>While true, the client vetoes the end of the Windows session.</summary>
+    public static bool PreventExit { get; set; }
+
+    public MainViewModel Main => Ioc.Default.GetRequiredService<MainViewModel>();
+
+    public SettingsViewModel SettingsVM => Ioc.Default.GetRequiredService<SettingsViewModel>();
+}
