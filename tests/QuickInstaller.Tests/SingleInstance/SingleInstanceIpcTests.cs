@@ -38,8 +38,9 @@ public sealed class SingleInstanceIpcTests : IDisposable
         return ipc;
     }
 
-    private static SingleInstanceStartupCoordinator Coordinator(ISingleInstanceIpc ipc, IClientProcessTakeover? takeover = null, TimeSpan? connect = null)
-        => new(ipc, takeover ?? new FakeTakeover(_ => false), Short, Short, connect ?? Connect);
+    /// <summary>A short wait for an exit or a connection only where the test expects it to run out.</summary>
+    private static SingleInstanceStartupCoordinator Coordinator(ISingleInstanceIpc ipc, IClientProcessTakeover? takeover = null, TimeSpan? wait = null)
+        => new(ipc, takeover ?? new FakeTakeover(_ => false), Short, wait ?? Connect, wait ?? Connect);
 
     [Fact]
     public async Task SecondInstanceMessageReachesOwnerAndTheLaunchExitsAcknowledged()

@@ -29,6 +29,7 @@ public sealed class SingleInstanceIpc : ISingleInstanceIpc
     private readonly Lock _gate = new();
     private FileStream? _lease;
     private Task? _server;
+    private NamedPipeServerStream? _listening;
     private bool _disposed;
 
     /// <param name="acquireLease">
@@ -131,11 +132,11 @@ public sealed class SingleInstanceIpc : ISingleInstanceIpc
                 return;
             _disposed = true;
         }
-        // The server stops before the lease is released, so no two owners ever serve at once.
         _stop.Cancel();
-        _server?.Wait(TimeSpan.FromSeconds(2));
+        // The pipe stops listening before the lease is released, so no two owners ever serve at once.
         lock (_gate)
         {
+            _listening?.Dispose();
             _lease?.Dispose();
             _lease = null;
         }
@@ -170,9 +171,17 @@ public sealed class SingleInstanceIpc : ISingleInstanceIpc
                     NamedPipeServerStream.MaxAllowedServerInstances,
                     PipeTransmissionMode.Byte,
                     PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+                lock (_gate)
+                {
+                    if (_disposed)
+                        throw new OperationCanceledException();
+                    _listening = pipe;
+                }
                 await pipe.WaitForConnectionAsync(_stop.Token).ConfigureAwait(false);
+                lock (_gate)
+                    _listening = null;
             }
-            catch (OperationCanceledException)
+            catch (Exception exception) when (exception is OperationCanceledException or ObjectDisposedException)
             {
                 pipe?.Dispose();
                 return;
