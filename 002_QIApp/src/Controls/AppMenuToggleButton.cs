@@ -28,6 +28,8 @@ public sealed partial class AppMenuToggleButton : ToggleButton
     {
         private AppMenuToggleButton _button;
 
+        public AppMenuToggleButtonAutomationPeer( AppMenuToggleButton owner ) : base( owner ) => this._button = owner;
+
         ToggleState IToggleProvider.ToggleState => this._button.IsChecked switch
             {
                 true => ToggleState.On,

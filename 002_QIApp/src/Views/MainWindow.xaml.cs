@@ -48,7 +48,7 @@ public sealed partial class MainWindow : MetroWindow, IDisposable
         // the logger always comes from the App or the factory.
         _trayIcon = new TrayIconOwner(
             () => TryFindResource("NotifyIcon"),
-            _viewModel?.Logger ?? (Application.Current as App)?.Logger ?? LogHelper.LoggerFactory.CreateLogger<MainWindow>()
+            _viewModel?.Logger ?? (ILogger?)(Application.Current as App)?.Logger ?? LogHelper.LoggerFactory.CreateLogger<MainWindow>()
         );
 
         // Both this and the tray owner must exist before InitializeComponent. OnInitialized, the
