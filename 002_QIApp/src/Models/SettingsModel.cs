@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using QI.App.Models.Configuration;
 using QI.App.UI.Services;
 using QI.App.UI.Theming;
 

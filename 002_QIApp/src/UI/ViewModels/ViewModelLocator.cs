@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using QI.App.UI.Logging;
 using QI.App.UI.Services;
 using QI.App.UI.Theming;
+using QI.PrivilegedOperations;
 
 namespace QI.App.UI.ViewModels;
 
@@ -33,6 +34,12 @@ public sealed class ViewModelLocator
             services.AddSingleton<IThemeManager, ThemeManager>();
             services.AddSingleton<SettingsViewModel>();
             services.AddSingleton<MainViewModel>();
+            services.AddSingleton<ForegroundActivityService>();
+            services.AddSingleton<IForegroundActivityGate>(provider => provider.GetRequiredService<ForegroundActivityService>());
+            services.AddSingleton<IAutomaticUpdateRunRecordStore>(_ => new JsonAutomaticUpdateRunRecordStore());
+            services.AddSingleton<IScheduledAutomaticUpdateAdmission>(provider => new ScheduledAutomaticUpdateAdmission(
+                () => provider.GetRequiredService<SettingsViewModel>().Settings.KeepAdministratorAccessUntilQuickInstallerCloses,
+                () => provider.GetService<IPrivilegedOperationClient>() is not null));
             configure(services);
             Services = services.BuildServiceProvider();
             Ioc.Default.ConfigureServices(Services);

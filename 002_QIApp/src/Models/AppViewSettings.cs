@@ -1,7 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using QI.App.UI.Services;
 
-namespace QI.App.Models.Configuration;
+namespace QI.App.Models;
 
 /// <summary>How the main window starts; written to the settings store as soon as it changes.</summary>
 public sealed class AppViewSettings(SettingsStorageService storage) : ObservableObject
