@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using QI.App.Models;
+using QI.App.UI.Logging;
 using QI.App.UI.Services;
 using QI.App.UI.Settings;
 using QI.App.Views;
@@ -316,7 +317,7 @@ public sealed partial class MainViewModel : ObservableObject, IAutomaticUpdateRu
 
     [RelayCommand]
     private void OpenLogFolder()
-        => Process.Start(new ProcessStartInfo(AppVariables.AppUserLocalStorageFolder) { UseShellExecute = true });
+        => Process.Start(new ProcessStartInfo(Directory.CreateDirectory(LogHelper.LogFolder).FullName) { UseShellExecute = true });
 
     [RelayCommand]
     private void Exit() => Application.Current?.MainWindow?.Close();
