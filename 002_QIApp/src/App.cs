@@ -485,6 +485,13 @@ public sealed class App : Application, IDisposable
 				e,
 				"CRITICAL: An unhandled exception has occurred in the application.");
 		}
+		// A missing .NET runtime file gets the one restart offer instead of the failure message.
+		if (_vmLocator is not null && Ioc.Default.GetService<IMissingRuntimeFileHandler>() is { } runtimeFiles
+			&& runtimeFiles.IsMissingRuntimeFile(e))
+		{
+			runtimeFiles.OfferRestartOnce(e);
+			return;
+		}
 		// The occurrence is logged every time but shown at most once; a second report of the same
 		// occurrence stops here.
 		if (!occurrence.TryClaimPresentation())

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 using Microsoft.Extensions.Logging;
-using QI.App.UI;
 using QI.App.UI.Diagnostics;
 using QI.App.UI.Logging;
 using System.Reflection;
