@@ -15,7 +15,8 @@ public enum PrivilegedExecutionOutcome
 public sealed record PrivilegedExecutionResult(
     PrivilegedExecutionOutcome Outcome,
     int? ExitCode = null,
-    string? Error = null);
+    string? Error = null,
+    OwnedTaskConfigurationResult? OwnedTaskConfigurationResult = null);
 
 /// <summary>An operation that passed its checks and is ready to run; disposing it releases what it holds.</summary>
 public interface IPreparedPrivilegedOperation : IAsyncDisposable

@@ -18,6 +18,28 @@ public sealed class SettingsStorageService(string filePath)
 
     public string FilePath { get; } = filePath;
 
+    /// <summary>
+    /// Records Setup's sharing choices and its EULA acceptance in the user's settings, where the
+    /// client reads them at start-up: "DiagnosticSharing", "UsageAnalytics", and
+    /// "AcceptedEulaRevision" set to the revision of the EULA embedded in this client.
+    /// </summary>
+    public static void RecordInstallerSettingDeltas(InstallerSettingDeltas deltas)
+        => RecordInstallerSettingDeltas(deltas, new SettingsStorageService(), () => EmbeddedClientEula.Load().Revision);
+
+    internal static void RecordInstallerSettingDeltas(
+        InstallerSettingDeltas deltas,
+        SettingsStorageService storage,
+        Func<string> acceptedEulaRevision)
+    {
+        ArgumentNullException.ThrowIfNull(deltas);
+        if (deltas.DiagnosticSharing is { } diagnosticSharing)
+            storage.SetUserSetting<bool?>("DiagnosticSharing", diagnosticSharing);
+        if (deltas.UsageAnalytics is { } usageAnalytics)
+            storage.SetUserSetting<bool?>("UsageAnalytics", usageAnalytics);
+        if (deltas.EulaAccepted)
+            storage.SetUserSetting<string?>("AcceptedEulaRevision", acceptedEulaRevision());
+    }
+
     /// <summary>The stored value, or <paramref name="defaultValue"/> when it is missing or unreadable.</summary>
     public T GetUserSetting<T>(string key, T defaultValue)
     {
