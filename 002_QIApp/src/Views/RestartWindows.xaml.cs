@@ -1,7 +1,5 @@
 using QI.App.AppScanProgress;
 using QI.App.Controls;
-using QI.App.Logic.AppCataloguing;
-using Syncfusion.Windows.Shared;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -12,7 +10,6 @@ using QI.App.UI.Logging;
 using QI.App.UI.Diagnostics;
 using Microsoft.Extensions.Logging;
 using QI.App.UI.ViewModels;
-using QI.App.UI.Composition;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace QI.App.Views
