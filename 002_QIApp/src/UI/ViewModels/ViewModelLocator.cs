@@ -1,10 +1,13 @@
+using System.Diagnostics;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using QI.App.UI.Logging;
+using QI.App.UI.Diagnostics;
 using QI.App.UI.Services;
 using QI.App.UI.Theming;
 using QI.PrivilegedOperations;
+using ZalnoRia.Core.WPF;
+using ZalnoRia.Core.WPF.Localization;
 
 namespace QI.App.UI.ViewModels;
 
@@ -26,8 +29,6 @@ public sealed class ViewModelLocator
             if (Services is not null)
                 return;
             var services = new ServiceCollection();
-            services.AddSingleton(LogHelper.LoggerFactory);
-            services.AddSingleton(typeof(ILogger<>), typeof(Logger<>));
             services.AddSingleton(new SettingsStorageService());
             if (ipc is not null)
                 services.AddSingleton(ipc);
@@ -40,6 +41,13 @@ public sealed class ViewModelLocator
             services.AddSingleton<IScheduledAutomaticUpdateAdmission>(provider => new ScheduledAutomaticUpdateAdmission(
                 () => provider.GetRequiredService<SettingsViewModel>().Settings.KeepAdministratorAccessUntilQuickInstallerCloses,
                 () => provider.GetService<IPrivilegedOperationClient>() is not null));
+            services.AddSingleton<IMissingRuntimeFileHandler>(provider => new MissingRuntimeFileHandler(
+                RemovedRuntimeFilesGate.Shared,
+                provider.GetRequiredService<ILogger<MissingRuntimeFileHandler>>(),
+                () => MessageBoxExtensions.ShowYesNoBox(
+                    Loc.Get("Startup.MissingRuntimeFileMessage"), Loc.Get("Startup.FailureTitle"), MessageBoxImage.Error),
+                RestartClient));
+            services.AddStartupServices();
             configure(services);
             Services = services.BuildServiceProvider();
             Ioc.Default.ConfigureServices(Services);
@@ -47,6 +55,16 @@ public sealed class ViewModelLocator
     }
 
     private static IServiceProvider? Services { get; set; }
+
+    /// <summary>Starts the client anew with this launch's arguments and closes this one.</summary>
+    private static void RestartClient()
+    {
+        var start = new ProcessStartInfo(AppStartupInfo.ExecutablePath) { UseShellExecute = false };
+        foreach (var argument in AppStartupInfo.Arguments)
+            start.ArgumentList.Add(argument);
+        Process.Start(start);
+        Application.Current?.Shutdown();
+    }
 
     /// <summary>While true, the client vetoes the end of the Windows session.</summary>
     public static bool PreventExit { get; set; }

@@ -1,6 +1,7 @@
 using System.Security.AccessControl;
 using System.Security.Principal;
 using Microsoft.Win32.TaskScheduler;
+using Trigger = Microsoft.Win32.TaskScheduler.Trigger;
 
 namespace QI.App.UI.Services;
 
