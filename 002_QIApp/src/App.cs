@@ -58,7 +58,7 @@ public sealed class App : Application, IDisposable
 	internal bool IsScheduledClientStartup { get; init; }
 	internal ScheduledClientInvocation? InitialScheduledInvocation { get; init; }
 
-	private bool TryAcceptScheduledMessage(string message)
+	internal bool TryAcceptScheduledMessage(string message)
 	{
 		if (!ScheduledClientInvocation.TryParseMessage(message, out var invocation))
 			return false;

@@ -24,6 +24,7 @@ public sealed partial class MainViewModel : ObservableObject, IAutomaticUpdateRu
 
     private readonly SettingsViewModel _settingsVM;
     private readonly SettingsStorageService _storage;
+    private readonly PrivilegedLaunchOwnerService? _privilegedLaunchOwner;
     private readonly string? _releaseNotesBaseline;
     private readonly Queue<(string TitleKey, object Content)> _blockingConditions = new();
     private TaskCompletionSource<object?>? _dialogCompletion;
@@ -49,10 +50,12 @@ public sealed partial class MainViewModel : ObservableObject, IAutomaticUpdateRu
         SettingsStorageService storage,
         ScheduledClientStartup scheduledStartup,
         ILogger<MainViewModel> logger,
-        ISingleInstanceIpc? ipc = null)
+        ISingleInstanceIpc? ipc = null,
+        PrivilegedLaunchOwnerService? privilegedLaunchOwner = null)
     {
         _settingsVM = settingsVM;
         _storage = storage;
+        _privilegedLaunchOwner = privilegedLaunchOwner;
         Logger = logger;
         // A scheduled start holds release notes and the consent offer back until the user opens the window.
         _interactiveStartupHeld = scheduledStartup.IsScheduledClientStartup;
@@ -109,10 +112,13 @@ public sealed partial class MainViewModel : ObservableObject, IAutomaticUpdateRu
 
     /// <summary>
     /// Handles a message another client instance sent; false leaves it to the other handlers.
-    /// Messages arrive off the UI thread, so the work is posted to the dispatcher.
+    /// An elevated launch's proposals go to the privileged launch owner; the rest arrive off the
+    /// UI thread, so their work is posted to the dispatcher.
     /// </summary>
     public bool AcceptInstanceMessage(string message)
     {
+        if (_privilegedLaunchOwner?.Accept(message) == true)
+            return true;
         var words = message.Split(' ', StringSplitOptions.RemoveEmptyEntries)
             .Select(word => word.Trim('"').TrimStart('/', '-'))
             .ToArray();
@@ -137,6 +143,20 @@ public sealed partial class MainViewModel : ObservableObject, IAutomaticUpdateRu
             return false;
         Logger.LogInformation("Accepted the single-instance request {Request}.", words[0]);
         app.Dispatcher.BeginInvoke(handle);
+        return true;
+    }
+
+    /// <summary>
+    /// Carries out an elevated launch this client accepted as owner: its scheduled run goes through
+    /// App's admission like a scheduled message, any other launch brings the window forward.
+    /// </summary>
+    internal static bool AcceptPrivilegedLaunch(PrivilegedLaunchOwnerRequest request)
+    {
+        if (Application.Current is not App app)
+            return false;
+        if (request.Schedule is { } schedule)
+            return app.TryAcceptScheduledMessage(schedule.ToMessage());
+        app.Dispatcher.BeginInvoke(ActivateMainWindow);
         return true;
     }
 

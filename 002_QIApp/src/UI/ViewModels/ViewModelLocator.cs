@@ -40,7 +40,11 @@ public sealed class ViewModelLocator
             services.AddSingleton<IAutomaticUpdateRunRecordStore>(_ => new JsonAutomaticUpdateRunRecordStore());
             services.AddSingleton<IScheduledAutomaticUpdateAdmission>(provider => new ScheduledAutomaticUpdateAdmission(
                 () => provider.GetRequiredService<SettingsViewModel>().Settings.KeepAdministratorAccessUntilQuickInstallerCloses,
-                () => provider.GetService<IPrivilegedOperationClient>() is not null));
+                () => provider.GetRequiredService<PrivilegedLaunchOwnerService>().Host is not null));
+            services.AddSingleton(provider => new PrivilegedLaunchOwnerService(
+                provider.GetService<IPrivilegedOperationClient>() as PrivilegedOperationClient,
+                provider.GetRequiredService<IForegroundActivityGate>(),
+                MainViewModel.AcceptPrivilegedLaunch));
             services.AddSingleton<IMissingRuntimeFileHandler>(provider => new MissingRuntimeFileHandler(
                 RemovedRuntimeFilesGate.Shared,
                 provider.GetRequiredService<ILogger<MissingRuntimeFileHandler>>(),
