@@ -10,12 +10,14 @@ public enum PrivilegedExecutionOutcome
 }
 
 /// <summary>
-/// The result of one privileged operation, as the host reports it and the client reads it.
+/// The result of one privileged operation, as the host reports it and the client reads it;
+/// <see cref="Handoff"/> is the descriptor a PrepareHandoff request prepared.
 /// </summary>
 public sealed record PrivilegedExecutionResult(
     PrivilegedExecutionOutcome Outcome,
     int? ExitCode = null,
-    string? Error = null);
+    string? Error = null,
+    PrivilegedHostHandoffDescriptor? Handoff = null);
 
 /// <summary>An operation that passed its checks and is ready to run; disposing it releases what it holds.</summary>
 public interface IPreparedPrivilegedOperation : IAsyncDisposable

@@ -672,7 +672,7 @@ public sealed class App : Application, IDisposable
 				privilegedException,
 				"The privileged launch handoff failed before UI startup. Process {ProcessId} is the {HandoffRole}; failure presented to the user: {Presented}.",
 				Environment.ProcessId,
-				PrivilegedLaunchBootstrap.ParseHandoffArguments(e.Args, out _) == PrivilegedHandoffArgumentParseResult.Absent
+				PrivilegedLaunchBootstrap.ParseHandoffArguments(e.Args, out _) == PrivilegedHandoffArgumentParseResult.NotPresent
 					? "elevated source"
 					: "handoff replacement",
 				presented);
@@ -915,7 +915,7 @@ public sealed class App : Application, IDisposable
 	internal static bool OwnsPrivilegedLaunchFailurePresentation(IReadOnlyList<string> arguments)
 	{
 		ArgumentNullException.ThrowIfNull(arguments);
-		return PrivilegedLaunchBootstrap.ParseHandoffArguments(arguments, out _) == PrivilegedHandoffArgumentParseResult.Absent
+		return PrivilegedLaunchBootstrap.ParseHandoffArguments(arguments, out _) == PrivilegedHandoffArgumentParseResult.NotPresent
 			&& !arguments.Any(PrivilegedLaunchOwnerRendezvousCodec.IsArgument)
 			&& IsUserInitiatedLaunch(PrivilegedLaunchBootstrap.GetLaunchArguments(arguments));
 	}
@@ -923,7 +923,7 @@ public sealed class App : Application, IDisposable
 	internal static (string Title, string Message) DescribePrivilegedLaunchFailure(Exception exception)
 	{
 		var title = Loc.Get("Startup.FailureTitle");
-		return (title, exception is PrivilegedLaunchHandoffException { Failure: PrivilegedLaunchFailure.OwnerUnavailable }
+		return (title, exception is PrivilegedLaunchHandoffException { Failure: PrivilegedLaunchHandoffFailure.OwnerUnavailable }
 			? Loc.Get("Startup.ElevatedLaunchNoNormalWindow")
 			: Loc.Get("Startup.ElevatedLaunchHandoffFailed"));
 	}

@@ -3,8 +3,6 @@ using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Text;
 using System.Threading;
-using ZalnoRia.Core.Windows;
-using ZalnoRia.Core.Windows.Processes;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using QI.App.UI.Services;

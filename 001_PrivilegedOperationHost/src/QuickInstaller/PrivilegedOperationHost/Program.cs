@@ -1,4 +1,6 @@
+using System.ComponentModel;
 using System.Diagnostics;
+using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using QI.PrivilegedOperations;
 
@@ -6,19 +8,60 @@ namespace QuickInstaller.PrivilegedOperationHost;
 
 internal static class Program
 {
+    private static readonly TimeSpan FirstClientTimeout = TimeSpan.FromMinutes(1);
+
     private static async Task<int> Main(string[] args)
     {
         try
         {
             if (args is [PrivilegedRetiredHostPruning.CommandLineArgument])
                 return await PruneRetiredHostsAsync().ConfigureAwait(false);
-            Console.Error.WriteLine($"Usage: QuickInstaller.PrivilegedOperationHost.exe {PrivilegedRetiredHostPruning.CommandLineArgument}");
+            if (args is [var pipeArgument] && pipeArgument.StartsWith(PrivilegedPipes.HostPipeArgumentPrefix, StringComparison.Ordinal)
+                && pipeArgument.Length > PrivilegedPipes.HostPipeArgumentPrefix.Length)
+                return await ServeAsync(pipeArgument[PrivilegedPipes.HostPipeArgumentPrefix.Length..]).ConfigureAwait(false);
+            Console.Error.WriteLine($"Usage: QuickInstaller.PrivilegedOperationHost.exe {PrivilegedRetiredHostPruning.CommandLineArgument} | {PrivilegedPipes.HostPipeArgumentPrefix}<pipe name>");
             return 2;
         }
         catch (Exception exception) when (exception is DllNotFoundException or EntryPointNotFoundException or PlatformNotSupportedException)
         {
             Console.Error.WriteLine($"The privileged host needs Windows: {exception.Message}");
             return 1;
+        }
+    }
+
+    /// <summary>
+    /// Serves the client's privileged operations on the named pipe until the host is released, or
+    /// its client is gone and no handoff is pending. Only the product's own client is admitted:
+    /// QuickInstaller.exe from the product root, signed by the host's own signer.
+    /// </summary>
+    private static async Task<int> ServeAsync(string pipeName)
+    {
+        var hostPath = Environment.ProcessPath ?? throw new InvalidOperationException("The host's own path is unknown.");
+        var clientPath = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(hostPath))) ?? string.Empty, "QuickInstaller.exe");
+        var signer = ProductBinaryTrust.GetSigner(hostPath);
+        var session = new PrivilegedHostSession(pipeName, PrivilegedPipes.GetClientProcessId, exception => Console.Error.WriteLine(exception.Message));
+        await new PrivilegedOperationPipeService(
+                () => PrivilegedPipes.CreateServer(pipeName, NamedPipeServerStream.MaxAllowedServerInstances),
+                pipe => IsProductClient(pipe, clientPath, signer),
+                session.CreateHandlers(),
+                session)
+            .RunAsync(FirstClientTimeout)
+            .ConfigureAwait(false);
+        return 0;
+    }
+
+    private static bool IsProductClient(NamedPipeServerStream pipe, string clientPath, string signer)
+    {
+        try
+        {
+            using var client = Process.GetProcessById(PrivilegedPipes.GetClientProcessId(pipe));
+            return client.MainModule?.FileName is { } clientModule
+                && PrivilegedRetiredHostPruning.PathsEqual(clientModule, clientPath)
+                && ProductBinaryTrust.HasSigner(clientPath, signer);
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or Win32Exception)
+        {
+            return false;
         }
     }
 

@@ -1,0 +1,9 @@
+namespace QI.App;
+
+internal enum PrivilegedHandoffArgumentParseResult
+{
+    NotPresent,
+    Absent = NotPresent,
+    Valid,
+    Invalid,
+}
