@@ -10,12 +10,15 @@ public enum PrivilegedExecutionOutcome
 }
 
 /// <summary>
-/// The result of one privileged operation, as the host reports it and the client reads it.
+/// The result of one privileged operation, as the host reports it and the client reads it;
+/// <see cref="Handoff"/> is the descriptor a PrepareHandoff request prepared, and
+/// <see cref="OwnedTaskConfigurationResult"/> what a ConfigureOwnedTasks request read back.
 /// </summary>
 public sealed record PrivilegedExecutionResult(
     PrivilegedExecutionOutcome Outcome,
     int? ExitCode = null,
     string? Error = null,
+    PrivilegedHostHandoffDescriptor? Handoff = null,
     OwnedTaskConfigurationResult? OwnedTaskConfigurationResult = null);
 
 /// <summary>An operation that passed its checks and is ready to run; disposing it releases what it holds.</summary>
