@@ -8,7 +8,7 @@ public static class MessageBoxExtensions
     private static string ProductName
         => Assembly.GetEntryAssembly()?.GetCustomAttribute<AssemblyProductAttribute>()?.Product ?? "Error";
 
-    public static void ShowErrorBox(string message, string title)
+    public static void ShowErrorBox(string message, string? title)
         => MessageBox.Show(message, title, MessageBoxButton.OK, MessageBoxImage.Error);
 
     /// <summary>Shows the exception's message, or with <paramref name="showDetails"/> all of it, stack included.</summary>

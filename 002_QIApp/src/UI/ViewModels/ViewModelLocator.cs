@@ -52,6 +52,7 @@ public sealed class ViewModelLocator
                     Loc.Get("Startup.MissingRuntimeFileMessage"), Loc.Get("Startup.FailureTitle"), MessageBoxImage.Error),
                 RestartClient));
             services.AddStartupServices();
+            AdministratorOperationComposition.AddOnDemandPrivilegedOperationClient(services);
             configure(services);
             Services = services.BuildServiceProvider();
             Ioc.Default.ConfigureServices(Services);
