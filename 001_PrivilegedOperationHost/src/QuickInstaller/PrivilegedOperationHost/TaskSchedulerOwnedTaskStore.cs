@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
-using System.Security.Principal;
 using Microsoft.Win32.TaskScheduler;
 using QI.PrivilegedOperations;
 
@@ -63,7 +62,7 @@ internal sealed class TaskSchedulerOwnedTaskStore(OwnedTaskConfigurationContext 
             // A single enabled trigger is the task's (a logon trigger only for this user).
             var trigger = triggers is [{ Enabled: true } single]
                 && (single.TriggerType == DailyTriggerType
-                    || (single.TriggerType == LogonTriggerType && string.Equals(ToSid(single.UserId), context.UserSid, StringComparison.OrdinalIgnoreCase)))
+                    || (single.TriggerType == LogonTriggerType && string.Equals(TaskSchedulerAccount.ToSid(single.UserId), context.UserSid, StringComparison.OrdinalIgnoreCase)))
                 ? single
                 : null;
             var start = trigger?.TriggerType == DailyTriggerType
@@ -82,7 +81,7 @@ internal sealed class TaskSchedulerOwnedTaskStore(OwnedTaskConfigurationContext 
                     action?.Arguments ?? string.Empty,
                     task.Enabled,
                     definition.Principal.RunLevel == TaskRunLevel.Highest ? OwnedTaskRunLevel.Highest : OwnedTaskRunLevel.Limited,
-                    ToSid(definition.Principal.UserId) ?? string.Empty,
+                    TaskSchedulerAccount.ToSid(definition.Principal.UserId) ?? string.Empty,
                     trigger?.TriggerType switch
                     {
                         LogonTriggerType => OwnedTaskTriggerKind.Logon,
@@ -115,19 +114,4 @@ internal sealed class TaskSchedulerOwnedTaskStore(OwnedTaskConfigurationContext 
 
     private string TaskName(OwnedTaskKind kind) =>
         kind == OwnedTaskKind.AutoStart ? _identity.AutoStartTaskName : _identity.CheckTaskName;
-
-    // Task Scheduler may give an account name back for the SID it was given.
-    private static string? ToSid(string? account)
-    {
-        try
-        {
-            return string.IsNullOrEmpty(account) || account.StartsWith("S-1-", StringComparison.OrdinalIgnoreCase)
-                ? account
-                : new NTAccount(account).Translate(typeof(SecurityIdentifier)).Value;
-        }
-        catch (IdentityNotMappedException)
-        {
-            return account;
-        }
-    }
 }

@@ -1,6 +1,6 @@
 using System.Security.AccessControl;
-using System.Security.Principal;
 using Microsoft.Win32.TaskScheduler;
+using QI.PrivilegedOperations;
 using Trigger = Microsoft.Win32.TaskScheduler.Trigger;
 
 namespace QI.App.UI.Services;
@@ -66,8 +66,8 @@ public sealed class ApplicationTask : IDisposable
             Enabled = task.Enabled,
             RunLevel = definition.Principal.RunLevel,
             PrincipalLogonType = definition.Principal.LogonType,
-            PrincipalUserId = ToSid(definition.Principal.UserId),
-            UserId = ToSid(logon?.UserId ?? definition.Principal.UserId),
+            PrincipalUserId = TaskSchedulerAccount.ToSid(definition.Principal.UserId),
+            UserId = TaskSchedulerAccount.ToSid(logon?.UserId ?? definition.Principal.UserId),
             RunAtLogon = logon is not null,
             DaysInterval = daily?.DaysInterval ?? 0,
             StartBoundary = daily?.StartBoundary,
@@ -118,19 +118,4 @@ public sealed class ApplicationTask : IDisposable
     }
 
     public void Dispose() => _service?.Dispose();
-
-    // Task Scheduler may give an account name back for the SID it was given.
-    private static string? ToSid(string? account)
-    {
-        try
-        {
-            return string.IsNullOrEmpty(account) || account.StartsWith("S-1-", StringComparison.OrdinalIgnoreCase)
-                ? account
-                : new NTAccount(account).Translate(typeof(SecurityIdentifier)).Value;
-        }
-        catch (IdentityNotMappedException)
-        {
-            return account;
-        }
-    }
 }
