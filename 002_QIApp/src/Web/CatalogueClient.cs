@@ -1,0 +1,104 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using QI.App.Logic.AppCataloguing;
+using QI.App.UI.Services;
+
+namespace QI.App.Web;
+
+/// <summary>What the client sends when the user submits an app the catalogue does not know.</summary>
+public sealed record AppSubmission(string Name, string? Publisher, string? Version);
+
+/// <summary>
+/// The app catalogue of the product's web service: pages of apps by category, one app and its update,
+/// app submissions and installer downloads.
+/// </summary>
+public sealed class CatalogueClient(HttpClient http)
+{
+    public const string AddressSettingKey = "WebServiceAddress";
+    public const string DefaultAddress = "http://127.0.0.1:5080/";
+    private const int PageSize = 100;
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    /// <summary>A client for the web service at the address the user's settings hold.</summary>
+    public static CatalogueClient FromSettings(SettingsStorageService settings)
+    {
+        var address = settings.GetUserSetting(AddressSettingKey, DefaultAddress);
+        return new CatalogueClient(new HttpClient { BaseAddress = new Uri(address.EndsWith('/') ? address : address + "/") });
+    }
+
+    /// <summary>The apps from <paramref name="skip"/> on, at most <paramref name="take"/>; of one category, or all.</summary>
+    public async Task<IReadOnlyList<CatalogueEntry>> GetPageAsync(int? categoryId, int skip, int take, CancellationToken cancellationToken)
+    {
+        var category = categoryId is { } id ? $"category={id}&" : string.Empty;
+        return await http.GetFromJsonAsync<List<CatalogueEntry>>($"api/catalogue?{category}skip={skip}&take={take}", Json, cancellationToken) ?? [];
+    }
+
+    /// <summary>The whole catalogue, page by page until a page comes back short.</summary>
+    public async Task<IReadOnlyList<CatalogueEntry>> GetAllAsync(CancellationToken cancellationToken)
+    {
+        var entries = new List<CatalogueEntry>();
+        IReadOnlyList<CatalogueEntry> page;
+        do
+        {
+            page = await GetPageAsync(null, entries.Count, PageSize, cancellationToken);
+            entries.AddRange(page);
+        }
+        while (page.Count == PageSize);
+        return entries;
+    }
+
+    /// <summary>The app with <paramref name="id"/>, or null when the catalogue has none.</summary>
+    public async Task<CatalogueEntry?> GetAppAsync(string id, CancellationToken cancellationToken)
+    {
+        using var response = await http.GetAsync($"api/catalogue/{Uri.EscapeDataString(id)}", cancellationToken);
+        if (response.StatusCode == HttpStatusCode.NotFound)
+            return null;
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadFromJsonAsync<CatalogueEntry>(Json, cancellationToken);
+    }
+
+    /// <summary>The catalogue's entry for the app when its version is newer than <paramref name="installedVersion"/>; otherwise null.</summary>
+    public async Task<CatalogueEntry?> GetUpdateAsync(string id, string? installedVersion, CancellationToken cancellationToken)
+        => await GetAppAsync(id, cancellationToken) is { } entry && CatalogueMatcher.IsNewer(entry.Version, installedVersion) ? entry : null;
+
+    public async Task SubmitAppAsync(AppSubmission submission, CancellationToken cancellationToken)
+    {
+        using var response = await http.PostAsJsonAsync("api/submissions", submission, Json, cancellationToken);
+        response.EnsureSuccessStatusCode();
+    }
+
+    /// <summary>
+    /// Downloads the entry's installer into <paramref name="folder"/>, reporting the percentage done when
+    /// the size is known; returns the installer's path.
+    /// </summary>
+    public async Task<string> DownloadInstallerAsync(CatalogueEntry entry, string folder, IProgress<double>? progress, CancellationToken cancellationToken)
+    {
+        var url = new Uri(http.BaseAddress!, entry.InstallerUrl);
+        var fileName = Path.GetFileName(url.LocalPath) is { Length: > 0 } name ? name : entry.Id + ".exe";
+        Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, fileName);
+        var partial = path + ".part";
+
+        using (var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
+        {
+            response.EnsureSuccessStatusCode();
+            var length = response.Content.Headers.ContentLength;
+            await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
+            await using var target = File.Create(partial);
+            var buffer = new byte[81920];
+            long done = 0;
+            int read;
+            while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0)
+            {
+                await target.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+                done += read;
+                if (length > 0)
+                    progress?.Report(done * 100d / length.Value);
+            }
+        }
+
+        File.Move(partial, path, overwrite: true);
+        return path;
+    }
+}
