@@ -1,0 +1,92 @@
+using System.Diagnostics;
+using System.Text.Json;
+using System.Windows.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Logging;
+using QI.App.Models;
+using QI.App.Web;
+using QI.PrivilegedOperations;
+using ZalnoRia.Core;
+
+namespace QI.App.UI.ViewModels;
+
+/// <summary>
+/// What the browse, installed and portable app lists share: the catalogue, installing an app's
+/// installer elevated, the row lock while that runs, and links.
+/// </summary>
+public abstract partial class AppsViewModelBase(CatalogueClient catalogue, IPrivilegedHostHandoffClient privilegedHost, ILogger logger) : ObservableObject
+{
+    /// <summary>True while installs run: the rows' check boxes and choices stay as they are.</summary>
+    [ObservableProperty]
+    private bool _isRowSelectionLocked;
+
+    [ObservableProperty]
+    private bool _isBusy;
+
+    public ILogger Logger { get; } = logger;
+
+    public IRelayCommand<string> OpenInternetCommand { get; } = new RelayCommand<string>(
+        url => Process.Start(new ProcessStartInfo(url!) { UseShellExecute = true })?.Dispose(),
+        url => url.IsValidUrl(true));
+
+    protected CatalogueClient Catalogue { get; } = catalogue;
+
+    /// <summary>The dispatcher of the thread the list was made on, which its rows belong to.</summary>
+    protected Dispatcher Dispatcher { get; } = Dispatcher.CurrentDispatcher;
+
+    /// <summary>Where an app's installer is downloaded to.</summary>
+    protected static string DownloadFolder(CatalogueEntry entry)
+        => Path.Combine(AppVariables.AppUserLocalStorageFolder, "Downloads", entry.Id);
+
+    protected static bool IsServiceFailure(Exception exception)
+        => exception is HttpRequestException or JsonException or TaskCanceledException or NotSupportedException;
+
+    /// <summary>Runs <paramref name="work"/> with the rows locked.</summary>
+    protected async Task RunLockedAsync(Func<Task> work)
+    {
+        IsRowSelectionLocked = true;
+        try
+        {
+            await work();
+        }
+        finally
+        {
+            IsRowSelectionLocked = false;
+        }
+    }
+
+    /// <summary>
+    /// Downloads the installer and has the privileged host run it elevated, showing each step in
+    /// <paramref name="status"/>; true when it ran and exited with 0.
+    /// </summary>
+    protected async Task<bool> InstallAsync(SWStatusModel status, SWInstallerModel installer, CancellationToken cancellationToken)
+    {
+        var entry = installer.Entry;
+        string path;
+        status.SetProgress(SWPackageStatus.Downloading, null);
+        try
+        {
+            path = await Catalogue.DownloadInstallerAsync(entry, DownloadFolder(entry),
+                new Progress<double>(percentage => status.SetProgress(SWPackageStatus.Downloading, percentage)), cancellationToken);
+            installer.DownloadSize = new FileInfo(path).Length;
+        }
+        catch (Exception exception) when (IsServiceFailure(exception) || exception is IOException or UnauthorizedAccessException)
+        {
+            Logger.LogWarning(exception, "The installer of {AppId} could not be downloaded.", entry.Id);
+            status.Set(SWPackageStatus.DownloadError);
+            return false;
+        }
+
+        status.SetProgress(SWPackageStatus.Installing, null);
+        var result = await privilegedHost.RunElevatedAsync(path, entry.InstallerArguments ?? string.Empty, cancellationToken);
+        var installed = result is { Outcome: PrivilegedExecutionOutcome.Completed, ExitCode: 0 };
+        if (!installed)
+        {
+            Logger.LogWarning("The installer of {AppId} {Version} failed: {Outcome}, exit code {ExitCode}, {Error}.",
+                entry.Id, entry.Version, result.Outcome, result.ExitCode, result.Error);
+        }
+        status.Set(installed ? SWPackageStatus.UpToDate : SWPackageStatus.InstalledUpdateError);
+        return installed;
+    }
+}
