@@ -28,11 +28,10 @@ public sealed partial class UpdateAppNameCell : DrawnAppsGridCell
 
     private sealed partial class UpdateNameCellAutomationPeer : FrameworkElementAutomationPeer, IExpandCollapseProvider
     {
-        /// <summary>
-        /// Never assigned in the shown code, so every member that reads it relies on it being set
-        /// before use.
-        /// </summary>
+        /// <summary>The cell the peer speaks for.</summary>
         private UpdateAppNameCell _cell;
+
+        public UpdateNameCellAutomationPeer(UpdateAppNameCell cell) : base(cell) => _cell = cell;
 
         private QI.App.UI.Controls.AppsDataGrid? Grid
         {

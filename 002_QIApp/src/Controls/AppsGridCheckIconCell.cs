@@ -8,8 +8,6 @@ using QI.App.Models;
 using QI.App.UI.Controls;
 using QI.App.UI.Theming;
 using QI.App.UI.ViewModels;
-using SoftwareDataFlags = QI.App.UI.ViewModels.SoftwareDataFlags;
-using SoftwareObject = QI.App.UI.ViewModels.SoftwareObject;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;

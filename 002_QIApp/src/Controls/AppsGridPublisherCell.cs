@@ -1,3 +1,8 @@
+using System.Windows.Input;
+using System.Windows.Media;
+using QI.App.Models;
+using ZalnoRia.Core;
+
 namespace QI.App.Controls;
 
 /// <summary>

@@ -1,3 +1,7 @@
+using System.Windows.Media;
+using System.Windows.Threading;
+using QI.App.Models;
+
 namespace QI.App.Controls;
 
 /// <summary>
@@ -86,7 +90,7 @@ public sealed class AppsGridStatusCell : DrawnAppsGridCell
                     new Rect(trackBounds.X, trackBounds.Y, trackBounds.Width * Math.Clamp(_status.Percentage / 100d, 0d, 1d), trackBounds.Height),
                     2, 2);
             }
-            DrawText(drawingContext, _status.StatusText, new Rect(5, 0, Math.Max(0, ActualWidth - 10), trackBounds.Top), foreground: Foreground, fontWeight: FontWeights.Bold, textAlignment: TextAlignment.Left);
+            DrawText(drawingContext, _status.StatusText, new Rect(5, 0, Math.Max(0, ActualWidth - 10), trackBounds.Top), foreground: Foreground, fontWeight: FontWeights.Bold, alignment: TextAlignment.Left);
             return;
         }
 
@@ -101,7 +105,7 @@ public sealed class AppsGridStatusCell : DrawnAppsGridCell
             textLeft = 22d;
         }
         DrawText(drawingContext, _status.StatusText,
-            new Rect(textLeft, 0, Math.Max(0, ActualWidth - textLeft - 3), ActualHeight), verticalAlignment: VerticalAlignment.Center);
+            new Rect(textLeft, 0, Math.Max(0, ActualWidth - textLeft - 3), ActualHeight));
     }
 
     private void OnStatusPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)

@@ -1,3 +1,6 @@
+using System.Windows.Input;
+using System.Windows.Media;
+using QI.App.Models;
 using QI.Models.Shared.V1;
 
 namespace QI.App.Controls;
@@ -50,7 +53,7 @@ public sealed class AppsGridUpdateVersionCell : DrawnAppsGridCell
             // Width is the text width plus label inset 8, arrow gap 5, arrow 11 and link gap 7, so
             // 40 extra; text 60 wide gives 100, capped at the cell width minus 4.
             var width = Math.Min(Math.Max(0, ActualWidth - 4), Math.Ceiling(labelText.WidthIncludingTrailingWhitespace) + 8d + 5d + 11d + 7d);
-            var isCompact = Theming.Density.GetIsCompact(this);
+            var isCompact = UI.Theming.Density.GetIsCompact(this);
             var top = isCompact ? 0d : 4d;
             var inset = isCompact ? 0d : 2d;
             // In compact density the button fills the full height; otherwise a 4 top and bottom

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using QI.App.AppScanProgress;
 using QI.App.Controls;
 using QI.App.UI.Controls;
 using QI.App.UI.Diagnostics;

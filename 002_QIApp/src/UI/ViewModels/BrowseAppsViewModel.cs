@@ -3,6 +3,7 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
+using QI.App.Logic.AppCataloguing;
 using QI.App.Models;
 using QI.App.Web;
 using QI.PrivilegedOperations;
@@ -12,6 +13,7 @@ namespace QI.App.UI.ViewModels;
 /// <summary>
 /// The catalogue, one category at a time, loaded in batches as the user scrolls. At most
 /// <see cref="MaxLoadedApps"/> apps stay loaded: the earliest are let go, and a first row loads them again.
+/// The import popup shows, checked for installing, the apps a file lists or those installed here.
 /// </summary>
 public sealed partial class BrowseAppsViewModel : AppsViewModelBase, IBrowseAppsViewModel
 {
@@ -59,8 +61,13 @@ public sealed partial class BrowseAppsViewModel : AppsViewModelBase, IBrowseApps
 
     public IAsyncRelayCommand InstallCheckedCommand { get; }
 
-    /// <summary>Selects the first category, which loads its first batch.</summary>
-    public void InitViewCategories() => SelectedCategory ??= Categories.FirstOrDefault();
+    /// <summary>
+    /// Selects the category shown before, as one of the view's new items, or else the first one,
+    /// which loads its first batch.
+    /// </summary>
+    public void InitViewCategories()
+        => SelectedCategory = Categories.FirstOrDefault(category => category.SoftwareCategoryId == SelectedCategory?.SoftwareCategoryId)
+            ?? Categories.FirstOrDefault();
 
     /// <summary>Loads the next batch of the category, unless one is loading or the category has no more.</summary>
     public void RequestNextBatch()
@@ -69,8 +76,11 @@ public sealed partial class BrowseAppsViewModel : AppsViewModelBase, IBrowseApps
             _ = LoadNextBatchAsync();
     }
 
-    partial void OnSelectedCategoryChanged(SWCategoryModel? value)
+    partial void OnSelectedCategoryChanged(SWCategoryModel? oldValue, SWCategoryModel? newValue)
     {
+        // The same category from a view made anew keeps what is loaded.
+        if (oldValue is not null && oldValue.SoftwareCategoryId == newValue?.SoftwareCategoryId)
+            return;
         _generation++;
         Apps.Clear();
         _earlierResultsRow = null;
@@ -158,6 +168,67 @@ public sealed partial class BrowseAppsViewModel : AppsViewModelBase, IBrowseApps
         }
     }
 
+    /// <summary>Shows, checked, the catalogue's apps whose ids a text file lists one a line.</summary>
+    [RelayCommand]
+    private async Task ImportFromFileAsync()
+    {
+        IsImportPopupOpen = false;
+        var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Text (*.txt)|*.txt|All files|*.*" };
+        if (dialog.ShowDialog() != true)
+            return;
+        var ids = File.ReadLines(dialog.FileName).Select(line => line.Trim()).Where(line => line.Length > 0).ToList();
+        await ShowImportedAsync(async () =>
+        {
+            var entries = new List<CatalogueEntry>();
+            foreach (var id in ids)
+            {
+                if (await Catalogue.GetAppAsync(id, CancellationToken.None) is { } entry)
+                    entries.Add(entry);
+            }
+            return entries;
+        });
+    }
+
+    /// <summary>Shows, checked, the catalogue's apps that are installed on this machine.</summary>
+    [RelayCommand]
+    private async Task ImportFromInstalledAppsAsync()
+    {
+        IsImportPopupOpen = false;
+        await ShowImportedAsync(async () =>
+        {
+            var installed = await Task.Run(InstalledAppsRegistry.Read);
+            var catalogue = await Catalogue.GetAllAsync(CancellationToken.None);
+            return [.. installed.Select(app => CatalogueMatcher.Match(app, catalogue)).OfType<CatalogueEntry>().DistinctBy(entry => entry.Id)];
+        });
+    }
+
+    /// <summary>Leaves the category and lists the imported apps instead, checked.</summary>
+    private async Task ShowImportedAsync(Func<Task<IReadOnlyList<CatalogueEntry>>> loadAsync)
+    {
+        SelectedCategory = null;
+        var generation = _generation;
+        _hasMore = false;
+        IsBusy = true;
+        try
+        {
+            var entries = await loadAsync();
+            if (generation != _generation)
+                return;
+            HasLoadFailed = false;
+            foreach (var entry in entries)
+                Apps.Add(new SWPackageViewModel(entry, this, CategoryName(entry.CategoryId)) { IsChecked = true });
+        }
+        catch (Exception exception) when (IsServiceFailure(exception))
+        {
+            Logger.LogWarning(exception, "The imported apps could not be loaded from the catalogue.");
+            HasLoadFailed = generation == _generation;
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
     private BrowseEarlierResultsRow InsertEarlierResultsRow()
     {
         var row = new BrowseEarlierResultsRow(this);
@@ -175,6 +246,8 @@ public sealed partial class BrowseAppsViewModel : AppsViewModelBase, IBrowseApps
         }
     });
 
-    private SWPackageViewModel CreateRow(CatalogueEntry entry)
-        => new(entry, this, Categories.FirstOrDefault(category => category.SoftwareCategoryId == entry.CategoryId)?.CategoryName);
+    private SWPackageViewModel CreateRow(CatalogueEntry entry) => new(entry, this, CategoryName(entry.CategoryId));
+
+    private string? CategoryName(int categoryId)
+        => Categories.FirstOrDefault(category => category.SoftwareCategoryId == categoryId)?.CategoryName;
 }
