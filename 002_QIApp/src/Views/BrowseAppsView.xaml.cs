@@ -7,7 +7,6 @@ using QI.App.UI.Logging;
 using QI.App.UI.Controls;
 using ZalnoRia.Core.WPF;
 using ZalnoRia.Core.WPF.Localization;
-using ZalnoRia.Core.Common;
 using QI.App.Models;
 using Syncfusion.UI.Xaml.Grid;
 using Syncfusion.UI.Xaml.Grid.Helpers;
