@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http;
-using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using QI.App.Logic.AppCataloguing;
