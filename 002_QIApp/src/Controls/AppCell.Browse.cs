@@ -135,7 +135,7 @@ public sealed class BrowseAppNameCell : DrawnAppsGridCell
             drawingContext, detail,
             new Rect(ActualWidth - 5 - detailWidth, top, detailWidth, height),
             Math.Max(10, FontSize - 1),
-            install?.IsBeta == true
+            foreground: install?.IsBeta == true
                 ? TryFindResource("MaterialDesign.Brush.Primary.Light") as Brush ?? Foreground
                 : Foreground,
             alignment: TextAlignment.Right);
