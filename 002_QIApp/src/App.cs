@@ -679,7 +679,7 @@ public sealed class App : Application, IDisposable
 				privilegedException,
 				"The privileged launch handoff failed before UI startup. Process {ProcessId} is the {HandoffRole}; failure presented to the user: {Presented}.",
 				Environment.ProcessId,
-				PrivilegedLaunchBootstrap.ParseHandoffArguments(e.Args, out _) == PrivilegedHandoffArgumentParseResult.Absent
+				PrivilegedLaunchBootstrap.ParseHandoffArguments(e.Args, out _) == PrivilegedHandoffArgumentParseResult.NotPresent
 					? "elevated source"
 					: "handoff replacement",
 				presented);
@@ -922,7 +922,7 @@ public sealed class App : Application, IDisposable
 	internal static bool OwnsPrivilegedLaunchFailurePresentation(IReadOnlyList<string> arguments)
 	{
 		ArgumentNullException.ThrowIfNull(arguments);
-		return PrivilegedLaunchBootstrap.ParseHandoffArguments(arguments, out _) == PrivilegedHandoffArgumentParseResult.Absent
+		return PrivilegedLaunchBootstrap.ParseHandoffArguments(arguments, out _) == PrivilegedHandoffArgumentParseResult.NotPresent
 			&& !arguments.Any(PrivilegedLaunchOwnerRendezvousCodec.IsArgument)
 			&& IsUserInitiatedLaunch(PrivilegedLaunchBootstrap.GetLaunchArguments(arguments));
 	}
@@ -930,7 +930,7 @@ public sealed class App : Application, IDisposable
 	internal static (string Title, string Message) DescribePrivilegedLaunchFailure(Exception exception)
 	{
 		var title = Loc.Get("Startup.FailureTitle");
-		return (title, exception is PrivilegedLaunchHandoffException { Failure: PrivilegedLaunchFailure.OwnerUnavailable }
+		return (title, exception is PrivilegedLaunchHandoffException { Failure: PrivilegedLaunchHandoffFailure.OwnerUnavailable }
 			? Loc.Get("Startup.ElevatedLaunchNoNormalWindow")
 			: Loc.Get("Startup.ElevatedLaunchHandoffFailed"));
 	}
@@ -2082,7 +2082,7 @@ public sealed class App : Application, IDisposable
 				() => configureElevated(effectiveChoices));
 		}
 		configureLocally(choices);
-		return new PrivilegedExecutionResult(PrivilegedExecutionOutcome.Completed, 0, null, null, null, null, null);
+		return new PrivilegedExecutionResult(PrivilegedExecutionOutcome.Completed, 0, null, null, null);
 	}
 
 	/// <summary>
