@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using QI.App.Logic.AppCataloguing;
-using QI.App.UI.Services;
 
 namespace QI.App.Web;
 
@@ -11,28 +10,20 @@ namespace QI.App.Web;
 public sealed record AppSubmission(string Name, string? Publisher, string? Version);
 
 /// <summary>
-/// The app catalogue of the product's web service: pages of apps by category, one app and its update,
-/// app submissions and installer downloads.
+/// The app catalogue of the product's web service, at the address of the settings: pages of apps by
+/// category, one app and its update, app submissions and installer downloads.
 /// </summary>
-public sealed class CatalogueClient(HttpClient http)
+public sealed class CatalogueClient(QIWebServiceClient service)
 {
-    public const string AddressSettingKey = "WebServiceAddress";
-    public const string DefaultAddress = "http://127.0.0.1:5080/";
     private const int PageSize = 100;
+    private static readonly HttpClient Http = new();
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-
-    /// <summary>A client for the web service at the address the user's settings hold.</summary>
-    public static CatalogueClient FromSettings(SettingsStorageService settings)
-    {
-        var address = settings.GetUserSetting(AddressSettingKey, DefaultAddress);
-        return new CatalogueClient(new HttpClient { BaseAddress = new Uri(address.EndsWith('/') ? address : address + "/") });
-    }
 
     /// <summary>The apps from <paramref name="skip"/> on, at most <paramref name="take"/>; of one category, or all.</summary>
     public async Task<IReadOnlyList<CatalogueEntry>> GetPageAsync(int? categoryId, int skip, int take, CancellationToken cancellationToken)
     {
         var category = categoryId is { } id ? $"category={id}&" : string.Empty;
-        return await http.GetFromJsonAsync<List<CatalogueEntry>>($"api/catalogue?{category}skip={skip}&take={take}", Json, cancellationToken) ?? [];
+        return await Http.GetFromJsonAsync<List<CatalogueEntry>>(Url($"api/catalogue?{category}skip={skip}&take={take}"), Json, cancellationToken) ?? [];
     }
 
     /// <summary>The whole catalogue, page by page until a page comes back short.</summary>
@@ -52,7 +43,7 @@ public sealed class CatalogueClient(HttpClient http)
     /// <summary>The app with <paramref name="id"/>, or null when the catalogue has none.</summary>
     public async Task<CatalogueEntry?> GetAppAsync(string id, CancellationToken cancellationToken)
     {
-        using var response = await http.GetAsync($"api/catalogue/{Uri.EscapeDataString(id)}", cancellationToken);
+        using var response = await Http.GetAsync(Url($"api/catalogue/{Uri.EscapeDataString(id)}"), cancellationToken);
         if (response.StatusCode == HttpStatusCode.NotFound)
             return null;
         response.EnsureSuccessStatusCode();
@@ -63,11 +54,8 @@ public sealed class CatalogueClient(HttpClient http)
     public async Task<CatalogueEntry?> GetUpdateAsync(string id, string? installedVersion, CancellationToken cancellationToken)
         => await GetAppAsync(id, cancellationToken) is { } entry && CatalogueMatcher.IsNewer(entry.Version, installedVersion) ? entry : null;
 
-    public async Task SubmitAppAsync(AppSubmission submission, CancellationToken cancellationToken)
-    {
-        using var response = await http.PostAsJsonAsync("api/submissions", submission, Json, cancellationToken);
-        response.EnsureSuccessStatusCode();
-    }
+    public Task SubmitAppAsync(AppSubmission submission, CancellationToken cancellationToken)
+        => service.PostAsync("api/submissions", submission, cancellationToken);
 
     /// <summary>
     /// Downloads the entry's installer into <paramref name="folder"/>, reporting the percentage done when
@@ -75,13 +63,13 @@ public sealed class CatalogueClient(HttpClient http)
     /// </summary>
     public async Task<string> DownloadInstallerAsync(CatalogueEntry entry, string folder, IProgress<double>? progress, CancellationToken cancellationToken)
     {
-        var url = new Uri(http.BaseAddress!, entry.InstallerUrl);
-        var fileName = Path.GetFileName(url.LocalPath) is { Length: > 0 } name ? name : entry.Id + ".exe";
+        var url = Url(entry.InstallerUrl);
+        var fileName = Path.GetFileName(url.LocalPath) is { Length: > 0 } name ? name : $"{entry.Id}.exe";
         Directory.CreateDirectory(folder);
         var path = Path.Combine(folder, fileName);
         var partial = path + ".part";
 
-        using (var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
+        using (var response = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
         {
             response.EnsureSuccessStatusCode();
             var length = response.Content.Headers.ContentLength;
@@ -102,4 +90,7 @@ public sealed class CatalogueClient(HttpClient http)
         File.Move(partial, path, overwrite: true);
         return path;
     }
+
+    /// <summary>A path of the web service, or an absolute URL as it is.</summary>
+    private Uri Url(string pathOrUrl) => new(service.BaseAddress, pathOrUrl);
 }

@@ -2,7 +2,7 @@ namespace QI.App.Web;
 
 /// <summary>An app of the product's catalogue, as the web service sends it.</summary>
 public sealed record CatalogueEntry(
-    string Id,
+    int Id,
     string Name,
     string? Publisher,
     int CategoryId,

@@ -8,29 +8,29 @@ public sealed class CatalogueMatcherTests
 {
     private static readonly CatalogueEntry[] Entries =
     [
-        Entry("firefox", "Mozilla Firefox", "Mozilla Corporation"),
-        Entry("vs", "Visual Studio", "Microsoft"),
-        Entry("vscode", "Visual Studio Code", "Microsoft Corporation"),
-        Entry("zip", "7-Zip", "Igor Pavlov"),
+        Entry(1, "Mozilla Firefox", "Mozilla Corporation"),
+        Entry(2, "Visual Studio", "Microsoft"),
+        Entry(3, "Visual Studio Code", "Microsoft Corporation"),
+        Entry(4, "7-Zip", "Igor Pavlov"),
     ];
 
-    private static CatalogueEntry Entry(string id, string name, string publisher)
+    private static CatalogueEntry Entry(int id, string name, string publisher)
         => new(id, name, publisher, 7, "1.0", $"https://example.invalid/{id}.exe", null, null);
 
-    private static string? MatchedId(string name, string? publisher)
+    private static int? MatchedId(string name, string? publisher)
         => CatalogueMatcher.Match(new DetectedApp("key", name, "1.0", publisher, "x64"), Entries)?.Id;
 
     [Fact]
     public void An_installed_app_finds_its_entry_by_name_without_version_and_architecture()
     {
-        Assert.Equal("firefox", MatchedId("Mozilla Firefox 128.0.3 (x64 en-US)", "Mozilla"));
-        Assert.Equal("zip", MatchedId("7-Zip 23.01 (x64)", null));
+        Assert.Equal(1, MatchedId("Mozilla Firefox 128.0.3 (x64 en-US)", "Mozilla"));
+        Assert.Equal(4, MatchedId("7-Zip 23.01 (x64)", null));
     }
 
     [Fact]
     public void The_longest_catalogued_name_wins_and_other_names_or_publishers_do_not_match()
     {
-        Assert.Equal("vscode", MatchedId("Visual Studio Code", "Microsoft Corporation"));
+        Assert.Equal(3, MatchedId("Visual Studio Code", "Microsoft Corporation"));
         Assert.Null(MatchedId("Mozilla Firefox", "Waterfox Ltd"));
         Assert.Null(MatchedId("Firefox", "Mozilla"));
     }

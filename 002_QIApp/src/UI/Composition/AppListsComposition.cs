@@ -11,12 +11,12 @@ namespace QI.App.UI.Composition;
 public static class AppListsComposition
 {
     /// <summary>
-    /// Adds the three lists and the catalogue client at the settings' web service address. Needs the
-    /// settings store, the settings view model, loggers and the privileged host client.
+    /// Adds the three lists and their catalogue client. Needs the settings store, the settings view
+    /// model, the web service client, loggers and the privileged host client.
     /// </summary>
     public static IServiceCollection AddAppLists(this IServiceCollection services)
     {
-        services.AddSingleton(provider => CatalogueClient.FromSettings(provider.GetRequiredService<SettingsStorageService>()));
+        services.AddSingleton<CatalogueClient>();
         services.AddSingleton<IBrowseAppsViewModel, BrowseAppsViewModel>();
         services.AddSingleton<IInstalledAppsViewModel, InstalledAppsViewModel>();
         services.AddSingleton<IPortableAppsViewModel>(provider => new PortableAppsViewModel(

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows.Threading;
@@ -38,7 +39,7 @@ public abstract partial class AppsViewModelBase(CatalogueClient catalogue, IPriv
 
     /// <summary>Where an app's installer is downloaded to.</summary>
     protected static string DownloadFolder(CatalogueEntry entry)
-        => Path.Combine(AppVariables.AppUserLocalStorageFolder, "Downloads", entry.Id);
+        => Path.Combine(AppVariables.AppUserLocalStorageFolder, "Downloads", entry.Id.ToString(CultureInfo.InvariantCulture));
 
     protected static bool IsServiceFailure(Exception exception)
         => exception is HttpRequestException or JsonException or TaskCanceledException or NotSupportedException;

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using QI.App.Logic.AppCataloguing;
@@ -52,7 +53,7 @@ public abstract class UpdatableAppsViewModel : AppsViewModelBase
         await await Dispatcher.InvokeAsync(() => RefreshAsync(cancellationToken));
         return await Dispatcher.InvokeAsync(() => _apps
             .Where(app => app.HasUpdate)
-            .Select(app => new AutomaticUpdateCandidate(app.SoftwareInstaller!.Entry.Id, app.AppDisplayName, app.App.Version, app.UpdateVersion))
+            .Select(app => new AutomaticUpdateCandidate(app.SoftwareInstaller!.Entry.Id.ToString(CultureInfo.InvariantCulture), app.AppDisplayName, app.App.Version, app.UpdateVersion))
             .ToList());
     }
 
