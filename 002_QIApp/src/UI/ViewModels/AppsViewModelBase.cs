@@ -81,7 +81,16 @@ public abstract partial class AppsViewModelBase(CatalogueClient catalogue, IPriv
         }
 
         status.SetProgress(SWPackageStatus.Installing, null);
-        var result = await privilegedHost.RunElevatedAsync(path, entry.InstallerArguments ?? string.Empty, cancellationToken);
+        PrivilegedExecutionResult result;
+        try
+        {
+            result = await privilegedHost.RunElevatedAsync(path, entry.InstallerArguments ?? string.Empty, cancellationToken);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            // The elevated host could not be started or reached.
+            result = new PrivilegedExecutionResult(PrivilegedExecutionOutcome.Failed, null, exception.Message);
+        }
         var installed = result is { Outcome: PrivilegedExecutionOutcome.Completed, ExitCode: 0 };
         if (!installed)
         {
