@@ -1,4 +1,3 @@
-using QI.App.AppScanProgress;
 using QI.App.Controls;
 using System.Windows;
 using System.Windows.Controls;
