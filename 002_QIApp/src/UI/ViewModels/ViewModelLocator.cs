@@ -2,6 +2,7 @@ using System.Diagnostics;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using QI.App.UI.Composition;
 using QI.App.UI.Diagnostics;
 using QI.App.UI.Services;
 using QI.App.UI.Theming;
@@ -52,6 +53,7 @@ public sealed class ViewModelLocator
                     Loc.Get("Startup.MissingRuntimeFileMessage"), Loc.Get("Startup.FailureTitle"), MessageBoxImage.Error),
                 RestartClient));
             services.AddStartupServices();
+            services.AddAppLists();
             AdministratorOperationComposition.AddOnDemandPrivilegedOperationClient(services);
             configure(services);
             Services = services.BuildServiceProvider();
