@@ -27,6 +27,12 @@ internal static class Program
             Console.Error.WriteLine($"The privileged host needs Windows: {exception.Message}");
             return 1;
         }
+        catch (System.Security.Cryptography.CryptographicException exception)
+        {
+            // The signer that admits clients is the host's own; an unsigned host admits none.
+            Console.Error.WriteLine($"The privileged host carries no signature to admit its client by: {exception.Message}");
+            return 1;
+        }
     }
 
     /// <summary>
