@@ -4,9 +4,11 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using QI.App.Models;
+using QI.App.UI.Services;
 using QI.App.Web;
 using QI.PrivilegedOperations;
 using ZalnoRia.Core;
@@ -47,6 +49,8 @@ public abstract partial class AppsViewModelBase(CatalogueClient catalogue, IPriv
     /// <summary>Runs <paramref name="work"/> with the rows locked.</summary>
     protected async Task RunLockedAsync(Func<Task> work)
     {
+        // A user-started operation holds scheduled runs and the host's release back until it ends.
+        using var operation = Ioc.Default.GetService<ForegroundActivityService>()?.BeginOperation();
         IsRowSelectionLocked = true;
         try
         {
