@@ -19,14 +19,21 @@ public sealed class ForegroundActivityService : IForegroundActivityGate
         }
     }
 
+    /// <summary>Raised with true when the first operation begins and with false when the last one ends.</summary>
+    public event Action<bool>? BusyChanged;
+
     /// <summary>Marks a user-started operation in progress until the returned object is disposed.</summary>
     public IDisposable BeginOperation()
     {
+        bool first;
         lock (_sync)
         {
-            if (_operations++ == 0)
+            first = _operations++ == 0;
+            if (first)
                 _idle = CreateIdle(completed: false);
         }
+        if (first)
+            BusyChanged?.Invoke(true);
         return new Operation(this);
     }
 
@@ -44,7 +51,11 @@ public sealed class ForegroundActivityService : IForegroundActivityGate
             if (--_operations == 0)
                 idle = _idle;
         }
-        idle?.TrySetResult();
+        if (idle is not null)
+        {
+            idle.TrySetResult();
+            BusyChanged?.Invoke(false);
+        }
     }
 
     private static TaskCompletionSource CreateIdle(bool completed)

@@ -51,11 +51,15 @@ public sealed partial class MainViewModel : ObservableObject, IAutomaticUpdateRu
         ScheduledClientStartup scheduledStartup,
         ILogger<MainViewModel> logger,
         ISingleInstanceIpc? ipc = null,
-        PrivilegedLaunchOwnerService? privilegedLaunchOwner = null)
+        PrivilegedLaunchOwnerService? privilegedLaunchOwner = null,
+        ForegroundActivityService? foregroundActivity = null)
     {
         _settingsVM = settingsVM;
         _storage = storage;
         _privilegedLaunchOwner = privilegedLaunchOwner;
+        // The window holds its offers and queued conditions back while a user-started operation runs.
+        if (foregroundActivity is not null)
+            foregroundActivity.BusyChanged += busy => IsBusy = busy;
         Logger = logger;
         // A scheduled start holds release notes and the consent offer back until the user opens the window.
         _interactiveStartupHeld = scheduledStartup.IsScheduledClientStartup;
