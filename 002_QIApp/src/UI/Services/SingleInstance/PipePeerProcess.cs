@@ -1,6 +1,7 @@
+using System.ComponentModel;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
-using Microsoft.Win32.SafeHandles;
+using QI.PrivilegedOperations;
 
 namespace QI.App.UI.Services;
 
@@ -16,11 +17,9 @@ internal static class PipePeerProcess
         {
             if (OperatingSystem.IsWindows())
             {
-                uint processId;
-                var known = pipe is NamedPipeServerStream
-                    ? GetNamedPipeClientProcessId(pipe.SafePipeHandle, out processId)
-                    : GetNamedPipeServerProcessId(pipe.SafePipeHandle, out processId);
-                return known ? (int)processId : null;
+                return pipe is NamedPipeServerStream
+                    ? PrivilegedPipes.GetClientProcessId(pipe)
+                    : PrivilegedPipes.GetServerProcessId(pipe);
             }
             if (OperatingSystem.IsLinux())
             {
@@ -33,17 +32,11 @@ internal static class PipePeerProcess
                     : null;
             }
         }
-        catch (Exception exception) when (exception is IOException or InvalidOperationException or ObjectDisposedException)
+        catch (Exception exception) when (exception is IOException or InvalidOperationException or ObjectDisposedException or Win32Exception)
         {
         }
         return null;
     }
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetNamedPipeClientProcessId(SafePipeHandle pipe, out uint clientProcessId);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetNamedPipeServerProcessId(SafePipeHandle pipe, out uint serverProcessId);
 
     [DllImport("libc", SetLastError = true)]
     private static extern int getsockopt(int socket, int level, int optionName, [Out] int[] optionValue, ref int optionLength);
