@@ -63,6 +63,26 @@ public sealed class SingleInstanceIpcTests : IDisposable
     }
 
     [Fact]
+    public async Task ScheduledRunSentWithoutTheLeaseReachesTheOwnerWhichAcceptsOrRefusesIt()
+    {
+        var owner = Instance();
+        var received = new List<ScheduledClientInvocation?>();
+        owner.MessageReceived += message =>
+        {
+            ScheduledClientInvocation.TryParseMessage(message, out var invocation);
+            received.Add(invocation);
+            return received.Count == 1;
+        };
+        owner.StartServer();
+        using var scheduled = new SingleInstanceIpc(_identity, id => id == Environment.ProcessId, false);
+        var run = new ScheduledClientInvocation(Guid.NewGuid(), new(ScheduledUpdateScopes.InstalledApps));
+
+        Assert.Equal(SingleInstanceSendStatus.Completed, (await scheduled.SendAsync(run.ToMessage(), Connect, Connect, CancellationToken.None)).Status);
+        Assert.Equal(SingleInstanceSendStatus.Busy, (await scheduled.SendAsync(run.ToMessage(), Connect, Connect, CancellationToken.None)).Status);
+        Assert.Equal([run, run], received);
+    }
+
+    [Fact]
     public async Task LoneInstanceKeepsTheLeaseWhichAnotherTakesOnlyOnceItIsFree()
     {
         var first = Instance();
