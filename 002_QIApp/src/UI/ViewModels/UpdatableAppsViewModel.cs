@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.Runtime.ExceptionServices;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using QI.App.Logic.AppCataloguing;
@@ -20,6 +21,7 @@ public abstract class UpdatableAppsViewModel : AppsViewModelBase
     private readonly ObservableCollection<AppModelBase> _apps = [];
     private readonly SettingsStorageService _settings;
     private Task? _refresh;
+    private ExceptionDispatchInfo? _catalogueFailure;
 
     protected UpdatableAppsViewModel(CatalogueClient catalogue, IPrivilegedHostHandoffClient privilegedHost, SettingsStorageService settings, ILogger logger)
         : base(catalogue, privilegedHost, logger)
@@ -47,10 +49,14 @@ public abstract class UpdatableAppsViewModel : AppsViewModelBase
     public Task RefreshAsync(CancellationToken cancellationToken)
         => _refresh is { IsCompleted: false } ? _refresh : _refresh = RefreshListAsync(cancellationToken);
 
-    /// <summary>Refreshes the list against the catalogue and returns the apps that have an update.</summary>
+    /// <summary>
+    /// Refreshes the list against the catalogue and returns the apps that have an update; a catalogue
+    /// that could not be reached fails the search (the rows show it as they do for the screen).
+    /// </summary>
     public async Task<IReadOnlyList<AutomaticUpdateCandidate>> FindUpdatesAsync(CancellationToken cancellationToken)
     {
         await await Dispatcher.InvokeAsync(() => RefreshAsync(cancellationToken));
+        _catalogueFailure?.Throw();
         return await Dispatcher.InvokeAsync(() => _apps
             .Where(app => app.HasUpdate)
             .Select(app => new AutomaticUpdateCandidate(app.SoftwareInstaller!.Entry.Id.ToString(CultureInfo.InvariantCulture), app.AppDisplayName, app.App.Version, app.UpdateVersion))
@@ -108,6 +114,7 @@ public abstract class UpdatableAppsViewModel : AppsViewModelBase
     private async Task RefreshListAsync(CancellationToken cancellationToken)
     {
         IsBusy = true;
+        _catalogueFailure = null;
         try
         {
             var lastUpdated = _settings.GetUserSetting(LastUpdatedSettingKey, new Dictionary<string, DateTime>());
@@ -125,6 +132,7 @@ public abstract class UpdatableAppsViewModel : AppsViewModelBase
             catch (Exception exception) when (IsServiceFailure(exception) && !cancellationToken.IsCancellationRequested)
             {
                 Logger.LogWarning(exception, "The catalogue could not be reached to match the apps.");
+                _catalogueFailure = ExceptionDispatchInfo.Capture(exception);
                 foreach (var row in _apps)
                     row.SWStatus.Set(SWPackageStatus.ServerError);
             }
