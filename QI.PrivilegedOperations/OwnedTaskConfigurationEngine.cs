@@ -58,7 +58,7 @@ public sealed class OwnedTaskConfigurationEngine(IOwnedTaskConfigurationStore st
     {
         OwnedTaskDesiredState.Unchanged => actual.State != OwnedTaskReadbackState.Unavailable,
         OwnedTaskDesiredState.Absent => actual.State == OwnedTaskReadbackState.Absent,
-        _ => actual.Definition is { } read && Matches(desired, read),
+        _ => actual.Definition is { } read && actual.Reason is null && Matches(desired, read),
     };
 
     // The daily task's request id may differ, its scope may not.

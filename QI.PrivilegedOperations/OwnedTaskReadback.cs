@@ -9,7 +9,7 @@ public enum OwnedTaskReadbackState
 
 /// <summary>
 /// What was read for one owned task: nothing, a task that could not be read (with the reason), or
-/// its definition and whether the current user owns it.
+/// its definition and whether the current user owns it (with a reason when it still needs writing).
 /// </summary>
 public sealed record OwnedTaskReadback(
     OwnedTaskKind Kind,

@@ -1868,6 +1868,7 @@ public sealed class App : Application, IDisposable
 			using var store = new SettingsOwnedTaskConfigurationStore(
 				context,
 				CreateAutoStartTask(false),
+				CreateAutoStartTask(true),
 				AutomaticUpdateTaskRegistrationComposition.CreateProduction(
 					new JsonScheduledIntegrationStore(Path.Combine(
 						AppVariables.AppUserLocalStorageFolder, "scheduled-update-registration.json")),

@@ -4,10 +4,14 @@ using QI.PrivilegedOperations;
 
 namespace QI.App.UI.Services;
 
-/// <summary>The engine's store on the client: the AutoStart task and the daily-update registration, both owned.</summary>
+/// <summary>
+/// The engine's store on the client: the AutoStart task and the daily-update registration, both owned.
+/// Writing or removing the AutoStart task also removes Setup's released one.
+/// </summary>
 public sealed class SettingsOwnedTaskConfigurationStore(
     OwnedTaskConfigurationContext context,
     ApplicationTask autoStartTask,
+    ApplicationTask releasedAutoStartTask,
     IAutomaticUpdateTaskRegistration dailyRegistration,
     ScheduledEdition edition,
     string runPath) : IOwnedTaskConfigurationStore, IDisposable
@@ -18,6 +22,9 @@ public sealed class SettingsOwnedTaskConfigurationStore(
         try
         {
             autoStart = ToReadback(OwnedTaskKind.AutoStart, autoStartTask.Load());
+            // Setup's released task beside the user's starts the client a second time at logon.
+            if (autoStart.State == OwnedTaskReadbackState.Owned && releasedAutoStartTask.Load() is not null)
+                autoStart = autoStart with { Reason = "Setup's released AutoStart task is still registered." };
         }
         catch (Exception exception) when (exception is COMException or UnauthorizedAccessException or IOException)
         {
@@ -37,6 +44,7 @@ public sealed class SettingsOwnedTaskConfigurationStore(
         if (definition.Kind == OwnedTaskKind.AutoStart)
         {
             autoStartTask.Save(autoStartTask.AppTask with { Enabled = definition.Enabled });
+            releasedAutoStartTask.Delete();
             return;
         }
         AutomaticUpdateTaskRegistration.TryReadAutomaticUpdateScopes(definition.Arguments, out var installed, out var portable);
@@ -55,7 +63,10 @@ public sealed class SettingsOwnedTaskConfigurationStore(
     public void Delete(OwnedTaskKind kind)
     {
         if (kind == OwnedTaskKind.AutoStart)
+        {
             autoStartTask.Delete();
+            releasedAutoStartTask.Delete();
+        }
         else
             dailyRegistration.Remove(runPath);
     }
@@ -64,6 +75,7 @@ public sealed class SettingsOwnedTaskConfigurationStore(
     {
         dailyRegistration.Dispose();
         autoStartTask.Dispose();
+        releasedAutoStartTask.Dispose();
     }
 
     private OwnedTaskReadback ToReadback(OwnedTaskKind kind, AppTaskDefinition? task)
