@@ -117,7 +117,8 @@ public sealed partial class MainViewModel : ObservableObject, IAutomaticUpdateRu
     /// <summary>
     /// Handles a message another client instance sent; false leaves it to the other handlers.
     /// An elevated launch's proposals go to the privileged launch owner; the rest arrive off the
-    /// UI thread, so their work is posted to the dispatcher.
+    /// UI thread, which brings the window forward before the sender is answered, so a hung UI leaves
+    /// the sender unanswered until it times out and offers to end this client.
     /// </summary>
     public bool AcceptInstanceMessage(string message)
     {
@@ -128,14 +129,7 @@ public sealed partial class MainViewModel : ObservableObject, IAutomaticUpdateRu
             .ToArray();
         Action? handle = words switch
         {
-            ["ACTIVATE"] => ActivateMainWindow,
-            ["LOGIN_RETRY"] => () =>
-            {
-                ActivateMainWindow();
-                MessageBoxExtensions.ShowErrorBox(
-                    Loc.Get("QIAppWeb.LoginCallbackUnavailableMessage"),
-                    Loc.Get("QIAppWeb.LoginCallbackErrorTitle"));
-            },
+            ["ACTIVATE"] or ["LOGIN_RETRY"] => ActivateMainWindow,
             _ when words.Contains("CHECKAPPUPDATES", StringComparer.OrdinalIgnoreCase) => () =>
             {
                 ActivateMainWindow();
@@ -146,7 +140,12 @@ public sealed partial class MainViewModel : ObservableObject, IAutomaticUpdateRu
         if (handle is null || Application.Current is not { } app)
             return false;
         Logger.LogInformation("Accepted the single-instance request {Request}.", words[0]);
-        app.Dispatcher.BeginInvoke(handle);
+        app.Dispatcher.Invoke(handle);
+        // The message box is only queued, so its staying open is not taken for a hang.
+        if (words is ["LOGIN_RETRY"])
+            app.Dispatcher.BeginInvoke(() => MessageBoxExtensions.ShowErrorBox(
+                Loc.Get("QIAppWeb.LoginCallbackUnavailableMessage"),
+                Loc.Get("QIAppWeb.LoginCallbackErrorTitle")));
         return true;
     }
 
