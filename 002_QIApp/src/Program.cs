@@ -15,6 +15,17 @@ public static class Program
             IsScheduledClientStartup = ScheduledClientInvocation.IsRequested(args),
             InitialScheduledInvocation = invocation,
         };
-        return app.Run();
+        try
+        {
+            return app.Run();
+        }
+        catch (Exception exception) when (RemovedRuntimeFilesGate.IsMissingRuntimeFile(exception))
+        {
+            // A missing runtime file that escapes the app's own handlers gets the one restart offer
+            // here, unless they made it; the app, and with it the lease, is let go before the restart.
+            RemovedRuntimeFilesGate.Shared.TryHandle(exception, app.Logger,
+                UI.ViewModels.ViewModelLocator.AskToRestartClient, () => UI.ViewModels.ViewModelLocator.RestartClient(app));
+            return -1;
+        }
     }
 }

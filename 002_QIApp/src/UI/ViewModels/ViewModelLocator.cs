@@ -49,9 +49,8 @@ public sealed class ViewModelLocator
             services.AddSingleton<IMissingRuntimeFileHandler>(provider => new MissingRuntimeFileHandler(
                 RemovedRuntimeFilesGate.Shared,
                 provider.GetRequiredService<ILogger<MissingRuntimeFileHandler>>(),
-                () => MessageBoxExtensions.ShowYesNoBox(
-                    Loc.Get("Startup.MissingRuntimeFileMessage"), Loc.Get("Startup.FailureTitle"), MessageBoxImage.Error),
-                RestartClient));
+                AskToRestartClient,
+                () => RestartClient(ipc)));
             services.AddStartupServices();
             services.AddAppLists();
             AdministratorOperationComposition.AddOnDemandPrivilegedOperationClient(services);
@@ -63,12 +62,21 @@ public sealed class ViewModelLocator
 
     private static IServiceProvider? Services { get; set; }
 
-    /// <summary>Starts the client anew with this launch's arguments and closes this one.</summary>
-    private static void RestartClient()
+    /// <summary>Asks whether to restart the client after a .NET runtime file went missing.</summary>
+    internal static bool AskToRestartClient() => MessageBoxExtensions.ShowYesNoBox(
+        Loc.Get("Startup.MissingRuntimeFileMessage"), Loc.Get("Startup.FailureTitle"), MessageBoxImage.Error);
+
+    /// <summary>
+    /// Starts the client anew with this launch's own arguments, without an elevated start's handoff,
+    /// and closes this one. <paramref name="lease"/>, what holds the single-instance lease, is given up
+    /// first, so the new process keeps the lease instead of handing its ACTIVATE to this one.
+    /// </summary>
+    internal static void RestartClient(IDisposable? lease)
     {
         var start = new ProcessStartInfo(AppStartupInfo.ExecutablePath) { UseShellExecute = false };
-        foreach (var argument in AppStartupInfo.Arguments)
+        foreach (var argument in PrivilegedLaunchBootstrap.GetLaunchArguments(AppStartupInfo.Arguments))
             start.ArgumentList.Add(argument);
+        lease?.Dispose();
         Process.Start(start);
         Application.Current?.Shutdown();
     }
