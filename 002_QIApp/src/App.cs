@@ -706,7 +706,7 @@ public sealed class App : Application, IDisposable
 				await ProtocolCallbackArgsHandler.HandleAsync(e.Args, OidcPipeName, cts.Token),
 				_logger);
 			if (callbackDecision.Message is not null)
-				MessageBoxExtensions.ShowErrorBox(callbackDecision.Message, callbackDecision.Title);
+				MessageBoxExtensions.ShowErrorBox(Loc.Get(callbackDecision.Message), Loc.Get(callbackDecision.Title!));
 			if (callbackDecision.ShouldExit)
 			{
 				Shutdown();

@@ -3,7 +3,10 @@ using QI.App.Web.Security.Protocol;
 
 namespace QI.App.Web;
 
-/// <summary>What start-up does after a login callback: a message to show, whether to exit, whether the sign-in must be retried.</summary>
+/// <summary>
+/// What start-up does after a login callback: the keys of a message to show and its title, whether to exit,
+/// whether the sign-in must be retried.
+/// </summary>
 public sealed record ProtocolCallbackStartupDecision(string? Message, string? Title, bool ShouldExit, bool RequiresLoginRetry);
 
 /// <summary>Turns the delivery of a login callback into the start-up decision.</summary>
@@ -25,11 +28,7 @@ public static class ProtocolCallbackStartupCoordinator
                 return new(null, null, false, true);
             case ProtocolCallbackOutcome.DeliveryFailed:
                 logger?.LogWarning(result.Failure, "The login callback could not be passed to the waiting instance.");
-                return new(
-                    "The sign-in could not be completed because QuickInstaller did not receive its answer. Please sign in again.",
-                    "QuickInstaller sign-in",
-                    true,
-                    false);
+                return new("QIAppWeb.LoginCallbackDeliveryFailedMessage", "QIAppWeb.LoginCallbackErrorTitle", true, false);
             default:
                 return new(null, null, false, false);
         }
