@@ -58,7 +58,10 @@ public sealed class SingleInstanceIpcTests : IDisposable
 
         Assert.Equal(SingleInstanceStartupOutcome.ExitAcknowledged, outcome);
         Assert.Equal(new SingleInstanceSendResult(SingleInstanceSendStatus.Completed, Environment.ProcessId), coordinator.LastSendResult);
+        // A scheduled run needs a ready owner, and after End the main window's handler takes over.
+        Assert.False(startup.TryAccept("SCHEDULED-RUN 42"));
         Assert.Equal(["ACTIVATE"], startup.End());
+        Assert.False(startup.TryAccept("ACTIVATE"));
         Assert.Equal(1, broughtForward);
     }
 
@@ -140,6 +143,7 @@ public sealed class SingleInstanceIpcTests : IDisposable
     {
         using var hung = new ManualResetEventSlim();
         var owner = Instance();
+        // The owner's handler waits for its UI thread before answering, as MainViewModel.AcceptInstanceMessage does; that thread hangs.
         owner.MessageReceived += _ => hung.Wait(TimeSpan.FromSeconds(10));
         owner.StartServer();
         var takeover = new FakeTakeover(_ =>
