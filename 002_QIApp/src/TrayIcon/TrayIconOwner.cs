@@ -31,7 +31,7 @@ internal sealed class TrayIconOwner(Func<object?> findIcon, ILogger logger) : ID
                 return;
             }
 
-            icon.ForceCreate();
+            icon.ForceCreate(enablesEfficiencyMode: false);
             icon.TrayMouseDoubleClick += OnTrayMouseDoubleClick;
             _icon = icon;
         }
