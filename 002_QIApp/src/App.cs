@@ -2056,11 +2056,13 @@ public sealed class App : Application, IDisposable
 			AppStartupInfo.ApplicationPath,
 			AppStartupInfo.ExecutablePath,
 			false);
+		var status = registration.Evaluate(runPath);
+		// Read as the task is: on only when it exists and is enabled, not Setup's default of on.
 		var options = CreateInstallerAutomaticUpdateTaskOptions(
-			new InstallerSettingDeltas(null, null, null, null, null, null, null, null, false),
+			new InstallerSettingDeltas(null, null, null, status.TaskDefinition?.Enabled == true, null, null, null, null, false),
 			registration,
 			runPath);
-		return (options, registration.Evaluate(runPath).RequiresRepair);
+		return (options, status.RequiresRepair);
 	}
 
 	/// <summary>
