@@ -30,6 +30,8 @@ public sealed partial class SettingsViewModel : ObservableObject
     private bool _loadingSchedule;
     private bool _isAutomaticUpdateViewVisited;
     private bool _automaticUpdateTaskRequiresRepair;
+    private int _taskChangeCount;
+    private Task<PrivilegedExecutionResult>? _taskChangesApply;
 
     [ObservableProperty] private bool _scheduledUpdatesEnabled;
     [ObservableProperty] private bool _updateInstalledApps;
@@ -79,7 +81,10 @@ public sealed partial class SettingsViewModel : ObservableObject
     {
         base.OnPropertyChanged(e);
         if (!_loadingSchedule && ScheduleProperties.Contains(e.PropertyName))
+        {
             HasPendingTaskChanges = true;
+            _taskChangeCount++;
+        }
     }
 
     /// <summary>Saves the changed settings and applies the theme and language they name.</summary>
@@ -99,11 +104,15 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// <summary>Applies the changed schedule to the daily-update task, elevated when Task Scheduler needs it.</summary>
     public async Task CommitPendingTaskChangesAsync()
     {
+        // A commit during an apply, such as the exit's, waits for it, then applies what changed meanwhile.
+        while (_taskChangesApply is { } applying)
+            await applying;
         if (!HasPendingTaskChanges)
             return;
-        HasPendingTaskChanges = false;
+        var changeCount = _taskChangeCount;
         if (!TimeOnly.TryParseExact(ScheduledTime, ScheduledTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var time))
         {
+            HasPendingTaskChanges = false;
             Logger.LogWarning("The scheduled-update time {Time} is not a time of day; the schedule was not changed.", ScheduledTime);
             return;
         }
@@ -111,9 +120,20 @@ public sealed partial class SettingsViewModel : ObservableObject
         var deltas = new InstallerSettingDeltas(
             null, null, null, ScheduledUpdatesEnabled, UpdateInstalledApps, UpdatePortableApps, time, ScheduledOnlyWhenIdle, false);
         var privilegedOperations = Ioc.Default.GetService(typeof(IPrivilegedOperationClient)) as IPrivilegedOperationClient;
-        var result = await Task.Run(() => App.ReconcileOwnedTasks(deltas, privilegedOperations));
-        if (result.Outcome != PrivilegedExecutionOutcome.Completed)
-            Logger.LogWarning("Applying the scheduled-update settings ended {Outcome}.", result.Outcome);
+        _taskChangesApply = Task.Run(() => App.ReconcileOwnedTasks(deltas, privilegedOperations));
+        try
+        {
+            var result = await _taskChangesApply;
+            if (result.Outcome != PrivilegedExecutionOutcome.Completed)
+                Logger.LogWarning("Applying the scheduled-update settings ended {Outcome}.", result.Outcome);
+        }
+        finally
+        {
+            // Pending until applied, so closing the window meanwhile waits; a change made meanwhile stays pending.
+            _taskChangesApply = null;
+            if (changeCount == _taskChangeCount)
+                HasPendingTaskChanges = false;
+        }
     }
 
     /// <summary>The automatic-update view is shown: it reads the daily-update task, unless the user's changes are pending.</summary>
