@@ -11,9 +11,12 @@ namespace QI.PrivilegedOperations;
 /// </summary>
 public static class PrivilegedAuthorityAccess
 {
-    private const FileSystemRights ChangeRights = FileSystemRights.WriteData | FileSystemRights.AppendData
-        | FileSystemRights.WriteExtendedAttributes | FileSystemRights.WriteAttributes | FileSystemRights.Delete
-        | FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership;
+    // Above the file's own folder, adding entries changes nothing on the path: only removing,
+    // replacing or re-permissioning a folder does.
+    private const FileSystemRights ReplaceRights = FileSystemRights.Delete | FileSystemRights.DeleteSubdirectoriesAndFiles
+        | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership;
+    private const FileSystemRights ChangeRights = ReplaceRights | FileSystemRights.WriteData | FileSystemRights.AppendData
+        | FileSystemRights.WriteExtendedAttributes | FileSystemRights.WriteAttributes;
 
     private static readonly SecurityIdentifier[] Authorities =
     [
@@ -25,15 +28,17 @@ public static class PrivilegedAuthorityAccess
     /// <summary>
     /// True when neither the file nor any folder above it can be changed by the process's user:
     /// every owner is Administrators, SYSTEM or TrustedInstaller, and no allow entry that applies
-    /// to the user or one of its groups grants a change right to anyone else.
+    /// to the user or one of its groups grants a change right to anyone else (on the folders above
+    /// the file's own, a right that removes, replaces or re-permissions them).
     /// </summary>
     public static bool IsFileSystemAuthorityProtected(Process process, string path)
     {
         ArgumentNullException.ThrowIfNull(process);
         var userSids = GetTokenSids(process);
         FileSystemInfo? item = new FileInfo(Path.GetFullPath(path));
-        while (item is not null)
+        for (var depth = 0; item is not null; depth++)
         {
+            var rights = depth < 2 ? ChangeRights : ReplaceRights;
             if (!item.Exists)
                 return false;
             FileSystemSecurity security = item is FileInfo file ? file.GetAccessControl() : ((DirectoryInfo)item).GetAccessControl();
@@ -43,7 +48,7 @@ public static class PrivilegedAuthorityAccess
             {
                 if (rule.AccessControlType == AccessControlType.Allow
                     && (rule.PropagationFlags & PropagationFlags.InheritOnly) == 0
-                    && (rule.FileSystemRights & ChangeRights) != 0
+                    && (rule.FileSystemRights & rights) != 0
                     && rule.IdentityReference is SecurityIdentifier sid
                     && !Authorities.Contains(sid)
                     && userSids.Contains(sid))
