@@ -78,7 +78,10 @@ public sealed class SingleInstanceIpc : ISingleInstanceIpc
     public async Task<SingleInstanceSendResult> SendAsync(string message, TimeSpan connectTimeout, TimeSpan responseTimeout, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(message);
-        using var pipe = new NamedPipeClientStream(".", _identity.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+        // An elevated token owns what it makes as Administrators, so CurrentUserOnly would refuse it a
+        // normal owner's pipe; the owner is verified below.
+        var options = OperatingSystem.IsWindows() && ElevationHelper.IsRunningAsAdmin ? PipeOptions.None : PipeOptions.CurrentUserOnly;
+        using var pipe = new NamedPipeClientStream(".", _identity.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous | options);
         try
         {
             await pipe.ConnectAsync(connectTimeout, cancellationToken).ConfigureAwait(false);
