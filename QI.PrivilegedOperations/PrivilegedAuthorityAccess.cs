@@ -66,6 +66,10 @@ public static class PrivilegedAuthorityAccess
         return identity.User ?? throw new InvalidOperationException("The process token has no user.");
     }
 
+    /// <summary>The process of the desktop shell this process runs with; null when no shell runs.</summary>
+    public static Process? GetShellProcess() =>
+        GetWindowThreadProcessId(GetShellWindow(), out var processId) != 0 ? Process.GetProcessById((int)processId) : null;
+
     private static HashSet<SecurityIdentifier> GetTokenSids(Process process)
     {
         using var identity = OpenIdentity(process);
@@ -95,4 +99,10 @@ public static class PrivilegedAuthorityAccess
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool CloseHandle(IntPtr handle);
+
+    [DllImport("user32.dll")]
+    private static extern IntPtr GetShellWindow();
+
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
 }

@@ -49,14 +49,14 @@ public static class PrivilegedPipes
     }
 
     /// <summary>
-    /// A server end that the current user may read and write (also from a normal-integrity
-    /// process) and only Administrators and SYSTEM may create further instances of.
+    /// A server end that the users of the processes meant to connect may read and write (also from
+    /// a normal-integrity process) and only Administrators and SYSTEM may create further instances of.
     /// </summary>
-    public static NamedPipeServerStream CreateServer(string pipeName, int maxInstances)
+    public static NamedPipeServerStream CreateServer(string pipeName, int maxInstances, params SecurityIdentifier[] clientUsers)
     {
         var security = new PipeSecurity();
-        var user = WindowsIdentity.GetCurrent().User ?? throw new InvalidOperationException("The current user is unknown.");
-        security.AddAccessRule(new PipeAccessRule(user, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        foreach (var user in clientUsers)
+            security.AddAccessRule(new PipeAccessRule(user, PipeAccessRights.ReadWrite, AccessControlType.Allow));
         foreach (var authority in new[] { WellKnownSidType.BuiltinAdministratorsSid, WellKnownSidType.LocalSystemSid })
             security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(authority, null), PipeAccessRights.FullControl, AccessControlType.Allow));
         return NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.InOut, maxInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);

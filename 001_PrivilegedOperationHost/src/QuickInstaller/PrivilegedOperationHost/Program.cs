@@ -45,9 +45,13 @@ internal static class Program
         var hostPath = Environment.ProcessPath ?? throw new InvalidOperationException("The host's own path is unknown.");
         var clientPath = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(hostPath))) ?? string.Empty, "QuickInstaller.exe");
         var signer = ProductBinaryTrust.GetSigner(hostPath);
+        // Its client is its parent; a handed-off host is adopted by a client of the desktop shell's user.
+        using var parent = GetParentProcess();
+        using var shell = PrivilegedAuthorityAccess.GetShellProcess();
+        var clientUsers = new[] { parent, shell }.OfType<Process>().Select(PrivilegedAuthorityAccess.GetUserSid).ToArray();
         var session = new PrivilegedHostSession(pipeName, PrivilegedPipes.GetClientProcessId, exception => Console.Error.WriteLine(exception.Message));
         await new PrivilegedOperationPipeService(
-                () => PrivilegedPipes.CreateServer(pipeName, NamedPipeServerStream.MaxAllowedServerInstances),
+                () => PrivilegedPipes.CreateServer(pipeName, NamedPipeServerStream.MaxAllowedServerInstances, clientUsers),
                 pipe => IsProductClient(pipe, clientPath, signer),
                 session.CreateHandlers(),
                 session)
