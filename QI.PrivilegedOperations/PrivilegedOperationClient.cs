@@ -26,6 +26,12 @@ public sealed class PrivilegedOperationClient(PipeStream pipe) : IPrivilegedOper
             return await PrivilegedPipes.ReadAsync<PrivilegedOperationResponse>(pipe, cancellationToken).ConfigureAwait(false)
                 ?? throw new IOException("The privileged host closed the connection.");
         }
+        catch (OperationCanceledException)
+        {
+            // The host goes on with the request; its answer would be read as the next request's.
+            await pipe.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
         finally
         {
             _exchange.Release();

@@ -43,7 +43,9 @@ public sealed class PrivilegedLaunchOwnerServiceTests
     {
         using var pipe = new AnonymousPipeServerStream();
         var accepted = new List<PrivilegedLaunchOwnerRequest>();
-        var owner = new PrivilegedLaunchOwnerService(new PrivilegedOperationClient(pipe), new Activity(), request =>
+        var host = new OnDemandPrivilegedOperationClient(_ => throw new InvalidOperationException("No host is started here."));
+        host.Adopt(new PrivilegedOperationClient(pipe));
+        var owner = new PrivilegedLaunchOwnerService(host, new Activity(), request =>
         {
             accepted.Add(request);
             return true;
@@ -60,7 +62,7 @@ public sealed class PrivilegedLaunchOwnerServiceTests
     public void ClientWithoutAHostTakesALaunchOnlyWithTheHostAndWhileIdle()
     {
         var activity = new Activity { IsIdle = false };
-        var owner = new PrivilegedLaunchOwnerService(null, activity, _ => true);
+        var owner = new PrivilegedLaunchOwnerService(new OnDemandPrivilegedOperationClient(_ => throw new InvalidOperationException()), activity, _ => true);
 
         Assert.False(owner.Accept(Proposal(PrivilegedLaunchProposalMode.Reserve)));
         Assert.False(owner.Accept(Proposal(PrivilegedLaunchProposalMode.ReserveWithTransfer)));

@@ -1,5 +1,6 @@
 using System.IO.Pipes;
 using System.Text.Json;
+using QI.App.UI.Services;
 using QI.PrivilegedOperations;
 using QuickInstaller.PrivilegedOperationHost;
 using Xunit;
@@ -78,5 +79,37 @@ public sealed class PrivilegedOperationPipeServiceTests
         Assert.Equal(PrivilegedExecutionOutcome.Completed, (await transfer.WaitAsync(Patience)).Outcome);
         Assert.Equal(PrivilegedExecutionOutcome.Completed, (await SendAsync(adopter, PrivilegedOperationKind.Release, (object?)null)).Outcome);
         await run.WaitAsync(Patience);
+    }
+
+    [Fact]
+    public async Task OnDemandClientServesFromTheAdoptedHostAndAfterItsReleaseStartsAnother()
+    {
+        var (adoptedRun, adoptedPipe) = StartHost();
+        var started = 0;
+        await using var client = new OnDemandPrivilegedOperationClient(async _ =>
+        {
+            started++;
+            return await ConnectAsync(StartHost().PipeName);
+        });
+        client.Adopt(await ConnectAsync(adoptedPipe));
+        var installer = new PrivilegedHostHandoffClient(client);
+
+        Assert.Equal(3, (await installer.RunElevatedAsync("/bin/sh", "-c \"exit 3\"", CancellationToken.None)).ExitCode);
+        Assert.Equal(PrivilegedExecutionOutcome.Completed, (await SendAsync(client, PrivilegedOperationKind.Release, (object?)null)).Outcome);
+        await adoptedRun.WaitAsync(Patience);
+        Assert.Equal(0, started);
+        Assert.Equal(4, (await installer.RunElevatedAsync("/bin/sh", "-c \"exit 4\"", CancellationToken.None)).ExitCode);
+        Assert.Equal(1, started);
+    }
+
+    [Fact]
+    public async Task RequestCancelledWhileTheHostWorksLeavesTheNextRequestItsOwnAnswer()
+    {
+        await using var client = new OnDemandPrivilegedOperationClient(async _ => await ConnectAsync(StartHost().PipeName));
+        var installer = new PrivilegedHostHandoffClient(client);
+        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(500));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => installer.RunElevatedAsync("/bin/sh", "-c \"sleep 2; exit 1\"", cancel.Token));
+        Assert.Equal(2, (await installer.RunElevatedAsync("/bin/sh", "-c \"exit 2\"", CancellationToken.None)).ExitCode);
     }
 }

@@ -43,7 +43,7 @@ public sealed class ViewModelLocator
                 () => provider.GetRequiredService<SettingsViewModel>().Settings.KeepAdministratorAccessUntilQuickInstallerCloses,
                 () => provider.GetRequiredService<PrivilegedLaunchOwnerService>().Host is not null));
             services.AddSingleton(provider => new PrivilegedLaunchOwnerService(
-                provider.GetService<IPrivilegedOperationClient>() as PrivilegedOperationClient,
+                provider.GetRequiredService<OnDemandPrivilegedOperationClient>(),
                 provider.GetRequiredService<IForegroundActivityGate>(),
                 MainViewModel.AcceptPrivilegedLaunch));
             services.AddSingleton<IMissingRuntimeFileHandler>(provider => new MissingRuntimeFileHandler(

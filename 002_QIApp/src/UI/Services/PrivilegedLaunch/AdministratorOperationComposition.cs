@@ -7,18 +7,21 @@ namespace QI.App.UI.Services;
 public static class AdministratorOperationComposition
 {
     /// <summary>Without an adopted host, the elevated host is started when an operation first needs it.</summary>
-    public static IServiceCollection AddOnDemandPrivilegedOperationClient(IServiceCollection services)
-    {
-        var client = new OnDemandPrivilegedOperationClient(PrivilegedOperationClient.StartElevatedHostAsync);
-        services.AddSingleton<IPrivilegedOperationClient>(client);
-        services.AddSingleton<IPrivilegedHostHandoffClient>(new PrivilegedHostHandoffClient(client));
-        return services;
-    }
+    public static IServiceCollection AddOnDemandPrivilegedOperationClient(IServiceCollection services) =>
+        Add(services, new OnDemandPrivilegedOperationClient(PrivilegedOperationClient.StartElevatedHostAsync));
 
-    /// <summary>Registers the host that this client adopted during an elevated launch; it replaces the on-demand one.</summary>
+    /// <summary>Registers an on-demand client holding the host that this client adopted during an elevated launch; it replaces the one without.</summary>
     public static IServiceCollection AddAdoptedPrivilegedOperationClient(IServiceCollection services, PrivilegedOperationClient client)
     {
         ArgumentNullException.ThrowIfNull(client);
+        var holder = new OnDemandPrivilegedOperationClient(PrivilegedOperationClient.StartElevatedHostAsync);
+        holder.Adopt(client);
+        return Add(services, holder);
+    }
+
+    private static IServiceCollection Add(IServiceCollection services, OnDemandPrivilegedOperationClient client)
+    {
+        services.AddSingleton(client);
         services.AddSingleton<IPrivilegedOperationClient>(client);
         services.AddSingleton<IPrivilegedHostHandoffClient>(new PrivilegedHostHandoffClient(client));
         return services;

@@ -7,10 +7,10 @@ namespace QI.App.UI.Services;
 /// Commit and Abort messages that arrive through the single-instance pipe, takes over a host
 /// handed to it with the commit, and passes the committed launch on through <c>acceptLaunch</c>.
 /// </summary>
-/// <param name="host">The host this client adopted at start, if any.</param>
+/// <param name="host">What holds this client's privileged connection.</param>
 /// <param name="acceptLaunch">Runs the committed launch (shows the client, or starts its scheduled run); false when it cannot.</param>
 public sealed class PrivilegedLaunchOwnerService(
-    PrivilegedOperationClient? host,
+    OnDemandPrivilegedOperationClient host,
     IForegroundActivityGate activity,
     Func<PrivilegedLaunchOwnerRequest, bool> acceptLaunch)
 {
@@ -18,8 +18,8 @@ public sealed class PrivilegedLaunchOwnerService(
     private PrivilegedLaunchOwnerRequest? _reserved;
     private bool _reservedWithTransfer;
 
-    /// <summary>The host this client holds: the one adopted at start, or the one handed to it since.</summary>
-    public PrivilegedOperationClient? Host { get; private set; } = host;
+    /// <summary>The host connection this client holds, adopted or started on demand; null while it holds none.</summary>
+    public IPrivilegedOperationClient? Host => host.Host;
 
     /// <summary>Answers one single-instance message; false for any other message and for a proposal this client declines.</summary>
     public bool Accept(string message)
@@ -60,22 +60,31 @@ public sealed class PrivilegedLaunchOwnerService(
                 return false;
             (request, _reserved) = (_reserved, null);
         }
+        PrivilegedOperationClient? adopted = null;
         if (commit.Handoff is { } handoff)
         {
             // The elevated launch waits for this answer until the handoff expires.
             using var deadline = PrivilegedLaunchBootstrap.CreateHandshakeDeadline(handoff, CancellationToken.None);
             try
             {
-                Host = PrivilegedOperationClient.AdoptAsync(handoff, deadline.Token).GetAwaiter().GetResult() ?? Host;
-                if (Host is null)
-                    return false;
+                adopted = PrivilegedOperationClient.AdoptAsync(handoff, deadline.Token).GetAwaiter().GetResult();
             }
             catch (Exception exception) when (exception is IOException or OperationCanceledException or TimeoutException or InvalidOperationException)
             {
                 return false;
             }
+            if (adopted is null && Host is null)
+                return false;
         }
-        return acceptLaunch(request);
+        // The handed-over host is held while the launch is passed on, since a scheduled run is
+        // admitted only with a host, and let go again when the launch is refused.
+        if (adopted is not null)
+            host.Adopt(adopted);
+        if (acceptLaunch(request))
+            return true;
+        if (adopted is not null)
+            host.DisposeHostAsync(adopted).AsTask().GetAwaiter().GetResult();
+        return false;
     }
 
     private bool Abort(PrivilegedLaunchOwnerMessage abort)
