@@ -22,9 +22,7 @@ internal sealed class ConfigureOwnedTasksOperationHandler : IPrivilegedOperation
         {
             if (payload.Deserialize<OwnedTaskConfigurationChoices>() is not { } choices || !choices.HasValidShape())
                 return Respond(new PrivilegedExecutionResult(PrivilegedExecutionOutcome.Rejected, Error: "The owned-task choices are invalid."));
-            if (!GetNamedPipeClientProcessId(pipe.SafePipeHandle, out var clientProcessId))
-                throw new IOException("The pipe client's process is unknown.", Marshal.GetLastWin32Error());
-            using var client = Process.GetProcessById((int)clientProcessId);
+            using var client = Process.GetProcessById(PrivilegedPipes.GetClientProcessId(pipe));
             var hostPath = Environment.ProcessPath ?? throw new InvalidOperationException("The host's own path is unknown.");
             var productRoot = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(hostPath))) ?? string.Empty;
             var identity = new AutomaticUpdateProductIdentity("QuickInstaller");
@@ -48,7 +46,4 @@ internal sealed class ConfigureOwnedTasksOperationHandler : IPrivilegedOperation
 
     private static Task<PrivilegedOperationResponse> Respond(PrivilegedExecutionResult result) =>
         Task.FromResult(new PrivilegedOperationResponse(result));
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetNamedPipeClientProcessId(Microsoft.Win32.SafeHandles.SafePipeHandle pipe, out uint clientProcessId);
 }
