@@ -49,7 +49,7 @@ public class SfDataGrid : DataGrid
             return;
 
         SelectedItem = row.Item;
-        menu.DataContext = new GridRecordContextMenuInfo { Record = row.Item, DataGrid = this };
+        menu.DataContext = new GridRecordContextMenuInfo { Record = row.Item };
         menu.PlacementTarget = row;
         menu.IsOpen = true;
         e.Handled = true;
