@@ -24,8 +24,7 @@ public static class QIWebServiceHost
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
 
-        var cataloguePath = app.Configuration["CataloguePath"] ?? Path.Combine(AppContext.BaseDirectory, "catalogue.json");
-        var catalogue = JsonSerializer.Deserialize<CatalogueApp[]>(File.ReadAllText(cataloguePath), Json) ?? [];
+        var catalogue = JsonSerializer.Deserialize<CatalogueApp[]>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "catalogue.json")), Json) ?? [];
         var received = Path.Combine(app.Configuration["DataDirectory"] ?? Directory.GetCurrentDirectory(), ReceivedFileName);
         var receivedLock = new SemaphoreSlim(1, 1);
 
@@ -59,14 +58,14 @@ public static class QIWebServiceHost
         return app;
     }
 
-    /// <summary>An app of the catalogue, as catalogue.json lists it.</summary>
+    /// <summary>An app of the catalogue, as catalogue.json lists it; its installers are served as they are listed.</summary>
     public sealed record CatalogueApp(
         int Id,
         string Name,
         string Publisher,
         int CategoryId,
         string Version,
-        string InstallerUrl,
-        string? InstallerArguments,
-        string? PublisherUrl);
+        JsonElement Installers,
+        string? PublisherUrl,
+        string? LicenseType);
 }

@@ -142,12 +142,15 @@ public abstract partial class AppModelBase : ObservableObject, IUpdateSWInstalle
     /// <summary>The folder the app lives in.</summary>
     protected string? Location => App.InstallLocation ?? Path.GetDirectoryName(App.Executable);
 
-    /// <summary>Takes the catalogue's entry for the app, or none, and shows whether it has an update.</summary>
+    /// <summary>
+    /// Takes the catalogue's entry for the app, or none, and shows whether it has an update: a portable app
+    /// takes the entry's portable package, an installed one its installer, for the app's platform when offered.
+    /// </summary>
     public void SetCatalogueEntry(CatalogueEntry? entry)
     {
-        SoftwareInstaller = entry is null ? null : new SWInstallerModel(entry);
+        SoftwareInstaller = entry is null ? null : SWInstallerModel.Choose(entry, this is PortableAppViewModel, App.Platform, null);
         IsUnknownToCatalogue = entry is null;
-        SWStatus.Set(entry is null ? SWPackageStatus.None : HasUpdate ? SWPackageStatus.UpdateToDownload : SWPackageStatus.UpToDate);
+        SWStatus.Set(SoftwareInstaller is null ? SWPackageStatus.None : HasUpdate ? SWPackageStatus.UpdateToDownload : SWPackageStatus.UpToDate);
     }
 
     private void OpenLocation()

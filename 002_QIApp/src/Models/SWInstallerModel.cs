@@ -1,11 +1,13 @@
+using System.IO.Compression;
 using System.Text.RegularExpressions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using QI.App.Web;
+using QI.PrivilegedOperations;
 
 namespace QI.App.Models;
 
-/// <summary>The installer the catalogue offers for an app, and what its entry tells of it.</summary>
-public sealed partial class SWInstallerModel(CatalogueEntry entry) : ObservableObject
+/// <summary>An installer the catalogue offers for an app, and what it and its entry tell of it.</summary>
+public sealed partial class SWInstallerModel(CatalogueEntry entry, CatalogueInstaller installer) : ObservableObject
 {
     private static readonly string[] WebInstallerWords = ["web", "online", "stub", "netinst"];
 
@@ -16,6 +18,8 @@ public sealed partial class SWInstallerModel(CatalogueEntry entry) : ObservableO
 
     public CatalogueEntry Entry { get; } = entry;
 
+    public CatalogueInstaller Installer { get; } = installer;
+
     public string AppDisplayVersion => Entry.Version;
 
     public string? DescriptionUrl => Entry.PublisherUrl;
@@ -23,22 +27,25 @@ public sealed partial class SWInstallerModel(CatalogueEntry entry) : ObservableO
     /// <summary>True for an .msi package, false for an .exe installer, null when the file type tells neither.</summary>
     public bool? IsMsi => Extension switch { ".msi" => true, ".exe" => false, _ => null };
 
-    /// <summary>An archive is unpacked rather than installed.</summary>
-    public bool IsPortable => Extension is ".zip" or ".7z";
+    /// <summary>A portable package, a .zip archive, is unpacked rather than installed.</summary>
+    public bool IsPortable => Extension is ".zip";
 
     public bool IsBeta => PreRelease().IsMatch(Entry.Version);
 
     /// <summary>A small installer that fetches the app while it runs, as its file name tells ("setup-web.exe").</summary>
     public bool IsWebInstaller => FileNameWords().Any(WebInstallerWords.Contains);
 
-    /// <summary>The platform the installer's file name names ("x64", "x86", "ARM64"), or null.</summary>
-    public string? Platform => FileNameWords().FirstOrDefault(word => word is "x64" or "amd64" or "win64" or "x86" or "win32" or "arm64") switch
+    /// <summary>The platform the catalogue or else the installer's file name names ("x64", "x86", "ARM64"), or null.</summary>
+    public string? Platform => Installer.Platform ?? FileNameWords().FirstOrDefault(word => word is "x64" or "amd64" or "win64" or "x86" or "win32" or "arm64") switch
     {
         "x64" or "amd64" or "win64" => "x64",
         "x86" or "win32" => "x86",
         "arm64" => "ARM64",
         _ => null,
     };
+
+    /// <summary>The culture name of the language the installer is for, or null.</summary>
+    public string? Language => Installer.Language;
 
     public string DownloadSizeText => DownloadSize is { } bytes ? FormatSize(bytes) : string.Empty;
 
@@ -55,11 +62,48 @@ public sealed partial class SWInstallerModel(CatalogueEntry entry) : ObservableO
         return unit == 0 ? $"{bytes} B" : $"{size:0.#} {units[unit]}";
     }
 
+    /// <summary>
+    /// The entry's installers, or portable packages as <paramref name="portable"/> asks, first the one for
+    /// <paramref name="platform"/> and <paramref name="language"/>, then those matching one of them; null when
+    /// the entry has none of that kind.
+    /// </summary>
+    public static SWInstallerModel? Choose(CatalogueEntry entry, bool portable, string? platform, string? language)
+        => entry.Installers.Select(installer => new SWInstallerModel(entry, installer))
+            .Where(installer => installer.IsPortable == portable)
+            .OrderByDescending(installer => installer.Platform == platform)
+            .ThenByDescending(installer => installer.Language == language)
+            .FirstOrDefault();
+
+    /// <summary>
+    /// Installs the downloaded <paramref name="file"/>: a portable package is unpacked into
+    /// <paramref name="appFolder"/> without elevation; an .msi runs through msiexec.exe, any other installer
+    /// itself, with the catalogue's arguments, elevated by <paramref name="host"/>.
+    /// </summary>
+    public async Task<PrivilegedExecutionResult> InstallAsync(string file, string? appFolder, IPrivilegedHostHandoffClient host, CancellationToken cancellationToken)
+    {
+        if (IsPortable)
+        {
+            await Task.Run(() => ZipFile.ExtractToDirectory(file, appFolder!, overwriteFiles: true), cancellationToken);
+            return new(PrivilegedExecutionOutcome.Completed, 0);
+        }
+        var arguments = Installer.Arguments ?? string.Empty;
+        return IsMsi == true
+            ? await host.RunElevatedAsync(Path.Combine(Environment.SystemDirectory, "msiexec.exe"), $"/i \"{file}\" {arguments}".TrimEnd(), cancellationToken)
+            : await host.RunElevatedAsync(file, arguments, cancellationToken);
+    }
+
+    /// <summary>Installed: the installer exited with 0, or with 3010 or 1641, which leave a restart of Windows pending.</summary>
+    public static bool IsInstalled(PrivilegedExecutionResult result)
+        => result is { Outcome: PrivilegedExecutionOutcome.Completed, ExitCode: 0 } || IsRestartPending(result);
+
+    public static bool IsRestartPending(PrivilegedExecutionResult result)
+        => result is { Outcome: PrivilegedExecutionOutcome.Completed, ExitCode: 3010 or 1641 };
+
     private string Extension => Path.GetExtension(FileName).ToLowerInvariant();
 
-    private string FileName => Uri.TryCreate(Entry.InstallerUrl, UriKind.Absolute, out var uri)
+    private string FileName => Uri.TryCreate(Installer.Url, UriKind.Absolute, out var uri)
         ? Path.GetFileName(uri.LocalPath)
-        : Path.GetFileName(Entry.InstallerUrl);
+        : Path.GetFileName(Installer.Url);
 
     private IEnumerable<string> FileNameWords()
         => Regex.Split(Path.GetFileNameWithoutExtension(FileName).ToLowerInvariant(), "[^a-z0-9]+");

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
-using QI.App.Logic.AppCataloguing;
 
 namespace QI.App.Web;
 
@@ -11,7 +10,7 @@ public sealed record AppSubmission(string Name, string? Publisher, string? Versi
 
 /// <summary>
 /// The app catalogue of the product's web service, at the address of the settings: pages of apps by
-/// category, one app and its update, app submissions and installer downloads.
+/// category, one app, app submissions and installer downloads.
 /// </summary>
 public sealed class CatalogueClient(QIWebServiceClient service)
 {
@@ -50,20 +49,16 @@ public sealed class CatalogueClient(QIWebServiceClient service)
         return await response.Content.ReadFromJsonAsync<CatalogueEntry>(Json, cancellationToken);
     }
 
-    /// <summary>The catalogue's entry for the app when its version is newer than <paramref name="installedVersion"/>; otherwise null.</summary>
-    public async Task<CatalogueEntry?> GetUpdateAsync(string id, string? installedVersion, CancellationToken cancellationToken)
-        => await GetAppAsync(id, cancellationToken) is { } entry && CatalogueMatcher.IsNewer(entry.Version, installedVersion) ? entry : null;
-
     public Task SubmitAppAsync(AppSubmission submission, CancellationToken cancellationToken)
         => service.PostAsync("api/submissions", submission, cancellationToken);
 
     /// <summary>
-    /// Downloads the entry's installer into <paramref name="folder"/>, reporting the percentage done when
-    /// the size is known; returns the installer's path.
+    /// Downloads the entry's <paramref name="installer"/> into <paramref name="folder"/>, reporting the percentage
+    /// done when the size is known; returns the installer's path.
     /// </summary>
-    public async Task<string> DownloadInstallerAsync(CatalogueEntry entry, string folder, IProgress<double>? progress, CancellationToken cancellationToken)
+    public async Task<string> DownloadInstallerAsync(CatalogueEntry entry, CatalogueInstaller installer, string folder, IProgress<double>? progress, CancellationToken cancellationToken)
     {
-        var url = Url(entry.InstallerUrl);
+        var url = Url(installer.Url);
         var fileName = Path.GetFileName(url.LocalPath) is { Length: > 0 } name ? name : $"{entry.Id}.exe";
         Directory.CreateDirectory(folder);
         var path = Path.Combine(folder, fileName);

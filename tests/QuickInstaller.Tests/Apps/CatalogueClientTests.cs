@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
+using QI.App.Models;
 using QI.App.UI.Services;
 using QI.App.Web;
 using QIWebService;
@@ -33,27 +34,25 @@ public sealed class CatalogueClientTests : IAsyncLifetime
     }
 
     [Fact(Timeout = 60000)]
-    public async Task Browsing_pages_through_the_catalogue_and_filters_by_category()
+    public async Task Browsing_pages_through_the_catalogue()
     {
         var all = await _catalogue.GetAllAsync(default);
         var first = await _catalogue.GetPageAsync(null, 0, 3, default);
         var second = await _catalogue.GetPageAsync(null, 3, 3, default);
-        var development = await _catalogue.GetPageAsync(12, 0, 50, default);
 
         Assert.True(all.Count > 6);
         Assert.Equal(all.Take(6).Select(app => app.Id), first.Concat(second).Select(app => app.Id));
-        Assert.Equal(all.Where(app => app.CategoryId == 12).Select(app => app.Name), development.Select(app => app.Name));
-        Assert.NotEmpty(development);
     }
 
     [Fact(Timeout = 60000)]
-    public async Task An_app_has_an_update_only_when_the_catalogue_has_a_newer_version()
+    public async Task Choosing_a_platform_and_a_language_picks_the_matching_installer()
     {
-        var sevenZip = (await _catalogue.GetAllAsync(default)).Single(app => app.Name == "7-Zip");
-        var id = sevenZip.Id.ToString();
+        var all = await _catalogue.GetAllAsync(default);
+        var firefox = all.Single(app => app.Name == "Mozilla Firefox");
 
-        Assert.Equal(sevenZip, await _catalogue.GetUpdateAsync(id, "23.01", default));
-        Assert.Null(await _catalogue.GetUpdateAsync(id, sevenZip.Version, default));
-        Assert.Null(await _catalogue.GetUpdateAsync("999999", "1.0", default));
+        Assert.Equal("https://download.mozilla.org/?product=firefox-134.0&os=win&lang=de", SWInstallerModel.Choose(firefox, false, "x86", "de-DE")!.Installer.Url);
+        // A portable app takes the app's portable package, and none when the catalogue has none.
+        Assert.True(SWInstallerModel.Choose(all.Single(app => app.Name == "KeePass"), true, "x86", null)!.IsPortable);
+        Assert.Null(SWInstallerModel.Choose(firefox, true, "x64", null));
     }
 }

@@ -15,7 +15,7 @@ public sealed class CatalogueMatcherTests
     ];
 
     private static CatalogueEntry Entry(int id, string name, string publisher)
-        => new(id, name, publisher, 7, "1.0", $"https://example.invalid/{id}.exe", null, null);
+        => new(id, name, publisher, 7, "1.0", [], null);
 
     private static int? MatchedId(string name, string? publisher)
         => CatalogueMatcher.Match(new DetectedApp("key", name, "1.0", publisher, "x64"), Entries)?.Id;

@@ -47,6 +47,21 @@ public sealed class AutomaticUpdateRunTests
         Assert.True(fixture.KeptOpen);
     }
 
+    [Fact]
+    public async Task A_restart_exit_counts_as_installed_and_each_list_records_its_installs()
+    {
+        using var fixture = new RunFixture { Installed = new(Editor, Player), Portable = new(Tool) };
+        fixture.Host.ExitCodes["editor.exe"] = 3010;
+        fixture.Host.ExitCodes["player.exe"] = 1603;
+
+        await fixture.CreateRun().RunAsync(
+            RequestId, new(ScheduledUpdateScopes.InstalledApps | ScheduledUpdateScopes.PortableApps), CancellationToken.None);
+
+        Assert.Equal(["UpdatedRestartPending", "Failed", "Updated"], fixture.ReadRecord().GetProperty("Items").EnumerateArray().Select(item => item.GetProperty("Outcome").GetString()));
+        Assert.Equal([Editor], fixture.Installed.Recorded);
+        Assert.Equal([Tool], fixture.Portable.Recorded);
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]

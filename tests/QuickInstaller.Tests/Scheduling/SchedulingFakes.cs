@@ -6,7 +6,7 @@ using QI.PrivilegedOperations;
 
 namespace QuickInstaller.Tests.Scheduling;
 
-/// <summary>An app list whose updates are given; FindUpdatesAsync can be held until cancelled.</summary>
+/// <summary>An app list whose updates are given and installed through the host; FindUpdatesAsync can be held until cancelled.</summary>
 internal sealed class FakeAppList(params AutomaticUpdateCandidate[] updates) : IInstalledAppsViewModel, IPortableAppsViewModel
 {
     public bool HoldUntilCancelled;
@@ -23,8 +23,16 @@ internal sealed class FakeAppList(params AutomaticUpdateCandidate[] updates) : I
         return updates;
     }
 
-    public Task<(string InstallerPath, string Arguments)> DownloadInstallerAsync(AutomaticUpdateCandidate candidate, CancellationToken cancellationToken)
-        => Task.FromResult((candidate.AppId + ".exe", "/quiet"));
+    public Task<PrivilegedExecutionResult> InstallUpdateAsync(AutomaticUpdateCandidate candidate, IPrivilegedHostHandoffClient host, CancellationToken cancellationToken)
+        => host.RunElevatedAsync(candidate.AppId + ".exe", "/quiet", cancellationToken);
+
+    public List<AutomaticUpdateCandidate> Recorded = [];
+
+    public Task RecordUpdatesAsync(IReadOnlyList<AutomaticUpdateCandidate> updated)
+    {
+        Recorded.AddRange(updated);
+        return Task.CompletedTask;
+    }
 }
 
 /// <summary>Runs installers "elevated" with the exit code given per installer, 0 otherwise.</summary>
@@ -32,10 +40,12 @@ internal sealed class FakeHost : IPrivilegedHostHandoffClient
 {
     public Dictionary<string, int> ExitCodes = [];
     public List<string> Ran = [];
+    public List<string> Arguments = [];
 
     public Task<PrivilegedExecutionResult> RunElevatedAsync(string executablePath, string arguments, CancellationToken cancellationToken)
     {
         Ran.Add(executablePath);
+        Arguments.Add(arguments);
         return Task.FromResult(new PrivilegedExecutionResult(
             PrivilegedExecutionOutcome.Completed, ExitCodes.GetValueOrDefault(executablePath)));
     }

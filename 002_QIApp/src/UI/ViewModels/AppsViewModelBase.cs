@@ -17,7 +17,7 @@ namespace QI.App.UI.ViewModels;
 
 /// <summary>
 /// What the browse, installed and portable app lists share: the catalogue, installing an app's
-/// installer elevated, the row lock while that runs, and links.
+/// installer, the row lock while that runs, and links.
 /// </summary>
 public abstract partial class AppsViewModelBase(CatalogueClient catalogue, IPrivilegedHostHandoffClient privilegedHost, ILogger logger) : ObservableObject
 {
@@ -25,8 +25,8 @@ public abstract partial class AppsViewModelBase(CatalogueClient catalogue, IPriv
     [ObservableProperty]
     private bool _isRowSelectionLocked;
 
-    [ObservableProperty]
-    private bool _isBusy;
+    /// <summary>True once an install of the running batch left a restart of Windows pending.</summary>
+    private bool _isRestartPending;
 
     public ILogger Logger { get; } = logger;
 
@@ -46,7 +46,10 @@ public abstract partial class AppsViewModelBase(CatalogueClient catalogue, IPriv
     protected static bool IsServiceFailure(Exception exception)
         => exception is HttpRequestException or JsonException or TaskCanceledException or NotSupportedException;
 
-    /// <summary>Runs <paramref name="work"/> with the rows locked.</summary>
+    /// <summary>
+    /// Runs <paramref name="work"/> with the rows locked, then offers once to restart Windows when an install
+    /// of it asked for that.
+    /// </summary>
     protected async Task RunLockedAsync(Func<Task> work)
     {
         // A user-started operation holds scheduled runs and the host's release back until it ends.
@@ -59,21 +62,35 @@ public abstract partial class AppsViewModelBase(CatalogueClient catalogue, IPriv
         finally
         {
             IsRowSelectionLocked = false;
+            if (_isRestartPending)
+            {
+                _isRestartPending = false;
+                Ioc.Default.GetService<MainViewModel>()?.OfferWindowsRestart();
+            }
         }
     }
 
+    /// <summary>Installs through the list's own host; true when installed. A restart it leaves pending is offered after the batch.</summary>
+    protected async Task<bool> InstallAsync(SWStatusModel status, SWInstallerModel installer, string? appFolder)
+    {
+        var result = await InstallAsync(status, installer, appFolder, privilegedHost, CancellationToken.None);
+        _isRestartPending |= SWInstallerModel.IsRestartPending(result);
+        return SWInstallerModel.IsInstalled(result);
+    }
+
     /// <summary>
-    /// Downloads the installer and has the privileged host run it elevated, showing each step in
-    /// <paramref name="status"/>; true when it ran and exited with 0.
+    /// Downloads the installer and installs it (<see cref="SWInstallerModel.InstallAsync"/>), a portable
+    /// package into <paramref name="appFolder"/>, showing each step in <paramref name="status"/>.
     /// </summary>
-    protected async Task<bool> InstallAsync(SWStatusModel status, SWInstallerModel installer, CancellationToken cancellationToken)
+    protected async Task<PrivilegedExecutionResult> InstallAsync(
+        SWStatusModel status, SWInstallerModel installer, string? appFolder, IPrivilegedHostHandoffClient host, CancellationToken cancellationToken)
     {
         var entry = installer.Entry;
         string path;
         status.SetProgress(SWPackageStatus.Downloading, null);
         try
         {
-            path = await Catalogue.DownloadInstallerAsync(entry, DownloadFolder(entry),
+            path = await Catalogue.DownloadInstallerAsync(entry, installer.Installer, DownloadFolder(entry),
                 new Progress<double>(percentage => status.SetProgress(SWPackageStatus.Downloading, percentage)), cancellationToken);
             installer.DownloadSize = new FileInfo(path).Length;
         }
@@ -81,27 +98,27 @@ public abstract partial class AppsViewModelBase(CatalogueClient catalogue, IPriv
         {
             Logger.LogWarning(exception, "The installer of {AppId} could not be downloaded.", entry.Id);
             status.Set(SWPackageStatus.DownloadError);
-            return false;
+            return new(PrivilegedExecutionOutcome.Failed, null, exception.Message);
         }
 
         status.SetProgress(SWPackageStatus.Installing, null);
         PrivilegedExecutionResult result;
         try
         {
-            result = await privilegedHost.RunElevatedAsync(path, entry.InstallerArguments ?? string.Empty, cancellationToken);
+            result = await installer.InstallAsync(path, appFolder, host, cancellationToken);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            // The elevated host could not be started or reached.
+            // The elevated host could not be started or reached, or the package could not be unpacked.
             result = new PrivilegedExecutionResult(PrivilegedExecutionOutcome.Failed, null, exception.Message);
         }
-        var installed = result is { Outcome: PrivilegedExecutionOutcome.Completed, ExitCode: 0 };
+        var installed = SWInstallerModel.IsInstalled(result);
         if (!installed)
         {
             Logger.LogWarning("The installer of {AppId} {Version} failed: {Outcome}, exit code {ExitCode}, {Error}.",
                 entry.Id, entry.Version, result.Outcome, result.ExitCode, result.Error);
         }
         status.Set(installed ? SWPackageStatus.UpToDate : SWPackageStatus.InstalledUpdateError);
-        return installed;
+        return result;
     }
 }

@@ -208,7 +208,6 @@ public sealed partial class BrowseAppsViewModel : AppsViewModelBase, IBrowseApps
         SelectedCategory = null;
         var generation = _generation;
         _hasMore = false;
-        IsBusy = true;
         try
         {
             var entries = await loadAsync();
@@ -222,10 +221,6 @@ public sealed partial class BrowseAppsViewModel : AppsViewModelBase, IBrowseApps
         {
             Logger.LogWarning(exception, "The imported apps could not be loaded from the catalogue.");
             HasLoadFailed = generation == _generation;
-        }
-        finally
-        {
-            IsBusy = false;
         }
     }
 
@@ -241,7 +236,7 @@ public sealed partial class BrowseAppsViewModel : AppsViewModelBase, IBrowseApps
     {
         foreach (var app in Apps.Where(app => app is { IsChecked: true, SelectedInstall: not null }).ToList())
         {
-            if (await InstallAsync(app.SWStatus, app.SelectedInstall!, CancellationToken.None))
+            if (await InstallAsync(app.SWStatus, app.SelectedInstall!, null))
                 app.IsChecked = false;
         }
     });

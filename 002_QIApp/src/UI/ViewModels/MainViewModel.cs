@@ -278,7 +278,8 @@ public sealed partial class MainViewModel : ObservableObject, IAutomaticUpdateRu
     /// <summary>Shows what an automatic update run did when it needs the user or the setting asks for it.</summary>
     public void ShowAutomaticUpdateRun(AutomaticUpdateRunRecord run, bool notify)
     {
-        var needsUser = run.Exit is ScheduledRunExit.NeedsAttention or ScheduledRunExit.Failed
+        var restartPending = run.Items.Any(item => item.Outcome == AutomaticUpdateOutcome.UpdatedRestartPending);
+        var needsUser = run.Exit is ScheduledRunExit.NeedsAttention or ScheduledRunExit.Failed || restartPending
             || run.Items.Any(item => item.Outcome == AutomaticUpdateOutcome.Found);
         if (!needsUser && !notify)
             return;
@@ -286,7 +287,12 @@ public sealed partial class MainViewModel : ObservableObject, IAutomaticUpdateRu
         if (lines.Count == 0)
             lines.Add(Loc.Get(run.Exit == ScheduledRunExit.Failed ? "AutomaticUpdates.RunFailed" : "AutomaticUpdates.NoUpdates"));
         Application.Current?.Dispatcher.BeginInvoke(() => QueueBlockingCondition("AutomaticUpdates.Title", string.Join(Environment.NewLine, lines)));
+        if (restartPending)
+            Application.Current?.Dispatcher.BeginInvoke(OfferWindowsRestart);
     }
+
+    /// <summary>Queues the offer to restart Windows that an install left pending; one offer for a batch of installs.</summary>
+    public void OfferWindowsRestart() => QueueBlockingCondition("RestartWindows.Title", new RestartWindows { DataContext = this });
 
     [RelayCommand]
     private void RestartWindows()

@@ -14,8 +14,22 @@ public sealed record PlatformChoice(string Text, string Value);
 /// <summary>A row of the browse list: an app of the catalogue and the installer chosen for it.</summary>
 public partial class SWPackageViewModel : ObservableObject, ISWInstallerViewModel, IAppIconChecked, IAppRowViewModel
 {
+    private readonly CatalogueEntry? _entry;
+
     [ObservableProperty]
     private bool _isChecked;
+
+    /// <summary>The installer that installing the row runs: the one for the chosen platform and language.</summary>
+    [ObservableProperty]
+    private SWInstallerModel? _selectedInstall;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(SelectedLanguageName))]
+    private int _selectedLCID;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(SelectedPlatformTypeText))]
+    private string _selectedPlatformType = string.Empty;
 
     [ObservableProperty]
     private bool _isExtraDetailsVisible;
@@ -23,12 +37,17 @@ public partial class SWPackageViewModel : ObservableObject, ISWInstallerViewMode
     public SWPackageViewModel(CatalogueEntry entry, BrowseAppsViewModel host, string? category)
         : this(host)
     {
-        SelectedInstall = new SWInstallerModel(entry);
+        _entry = entry;
+        SelectedInstall = SWInstallerModel.Choose(entry, false, null, null);
         AppDisplayName = entry.Name;
         Publisher = entry.Publisher ?? string.Empty;
         Category = category;
-        SelectedPlatformType = SelectedInstall.Platform ?? string.Empty;
-        AvailablePlatforms = SelectedInstall.Platform is null ? [] : [new PlatformChoice(SelectedPlatformTypeText, SelectedPlatformType)];
+        // The choices are those the entry's installers offer.
+        var installers = entry.Installers.Select(installer => new SWInstallerModel(entry, installer)).Where(installer => !installer.IsPortable).ToList();
+        AvailablePlatforms = [.. installers.Select(installer => installer.Platform).OfType<string>().Distinct().Select(platform => new PlatformChoice(PlatformText(platform), platform))];
+        AvailableLanguageCultures = [.. installers.Select(installer => installer.Language).OfType<string>().Distinct().Select(CultureInfo.GetCultureInfo)];
+        SelectedPlatformType = SelectedInstall?.Platform ?? string.Empty;
+        SelectedLCID = SelectedInstall?.Language is { } language ? CultureInfo.GetCultureInfo(language).LCID : 0;
         IsExtraDetailsVisible = host.IsExtraDetailsVisible;
     }
 
@@ -52,9 +71,6 @@ public partial class SWPackageViewModel : ObservableObject, ISWInstallerViewMode
 
     public string ShortDescriptionToolTip => $"{AppDisplayName} {SelectedInstall?.AppDisplayVersion}\n{Publisher}".Trim();
 
-    /// <summary>The installer that installing the row runs.</summary>
-    public SWInstallerModel? SelectedInstall { get; }
-
     SWInstallerModel? ISWInstallerItem.SoftwareInstaller => SelectedInstall;
 
     public SWStatusModel SWStatus { get; } = new();
@@ -66,21 +82,30 @@ public partial class SWPackageViewModel : ObservableObject, ISWInstallerViewMode
 
     public Visibility AppIconVisible => Visibility.Collapsed;
 
-    /// <summary>The languages the installers are offered in; the catalogue names none, so each installer is for any.</summary>
+    /// <summary>The languages the installers are offered in.</summary>
     public IReadOnlyList<CultureInfo> AvailableLanguageCultures { get; } = [];
-
-    public int SelectedLCID { get; set; }
 
     public string SelectedLanguageName => SelectedLCID == 0 ? string.Empty : CultureInfo.GetCultureInfo(SelectedLCID).EnglishName;
 
     public IReadOnlyList<PlatformChoice> AvailablePlatforms { get; } = [];
 
-    public string SelectedPlatformType { get; set; } = string.Empty;
+    public string SelectedPlatformTypeText => PlatformText(SelectedPlatformType);
 
-    public string SelectedPlatformTypeText => SelectedPlatformType switch
+    partial void OnSelectedLCIDChanged(int value) => ChooseInstall();
+
+    partial void OnSelectedPlatformTypeChanged(string value) => ChooseInstall();
+
+    /// <summary>Takes the installer for the chosen platform and language.</summary>
+    private void ChooseInstall()
+    {
+        if (_entry is not null)
+            SelectedInstall = SWInstallerModel.Choose(_entry, false, SelectedPlatformType, SelectedLCID == 0 ? null : CultureInfo.GetCultureInfo(SelectedLCID).Name);
+    }
+
+    private static string PlatformText(string platform) => platform switch
     {
         "x64" => Loc.Get("Apps.Platform.x64"),
         "x86" => Loc.Get("Apps.Platform.x86"),
-        _ => SelectedPlatformType,
+        _ => platform,
     };
 }

@@ -57,14 +57,21 @@ public abstract class UpdatableAppsViewModel : AppsViewModelBase
             .ToList());
     }
 
-    /// <summary>Downloads the candidate's installer; returns its local path and the arguments it runs with.</summary>
-    public async Task<(string InstallerPath, string Arguments)> DownloadInstallerAsync(AutomaticUpdateCandidate candidate, CancellationToken cancellationToken)
+    /// <summary>Installs the candidate's update as the list's own update does, through <paramref name="host"/>.</summary>
+    public async Task<PrivilegedExecutionResult> InstallUpdateAsync(AutomaticUpdateCandidate candidate, IPrivilegedHostHandoffClient host, CancellationToken cancellationToken)
     {
-        var entry = await Catalogue.GetUpdateAsync(candidate.AppId, candidate.InstalledVersion, cancellationToken)
-            ?? throw new InvalidOperationException($"The catalogue no longer has an update of {candidate.Name}.");
-        var path = await Catalogue.DownloadInstallerAsync(entry, DownloadFolder(entry), null, cancellationToken);
-        return (path, entry.InstallerArguments ?? string.Empty);
+        var app = await Dispatcher.InvokeAsync(() => _apps.FirstOrDefault(app => IsCandidate(app, candidate)))
+            ?? throw new InvalidOperationException($"The list no longer has an update of {candidate.Name}.");
+        return await await Dispatcher.InvokeAsync(() => InstallAsync(app.SWStatus, app.SoftwareInstaller!, app.App.InstallLocation, host, cancellationToken));
     }
+
+    /// <summary>Records the updates an automatic update run installed, as <see cref="UpdateAsync"/> does, then reads the list anew.</summary>
+    public async Task RecordUpdatesAsync(IReadOnlyList<AutomaticUpdateCandidate> updated) => await await Dispatcher.InvokeAsync(() =>
+    {
+        foreach (var app in _apps.Where(app => updated.Any(candidate => IsCandidate(app, candidate))).ToList())
+            RecordUpdate(app);
+        return RefreshAsync(CancellationToken.None);
+    });
 
     /// <summary>Installs the update of each of the apps that has one, in turn, then reads the list anew.</summary>
     public Task UpdateAsync(IReadOnlyList<AppModelBase> apps) => RunLockedAsync(async () =>
@@ -72,12 +79,9 @@ public abstract class UpdatableAppsViewModel : AppsViewModelBase
         var updated = false;
         foreach (var app in apps.Where(app => app.HasUpdate))
         {
-            if (await InstallAsync(app.SWStatus, app.SoftwareInstaller!, CancellationToken.None))
+            if (await InstallAsync(app.SWStatus, app.SoftwareInstaller!, app.App.InstallLocation))
             {
-                app.AppSettings.LastUpdated = DateTime.Now;
-                var lastUpdated = _settings.GetUserSetting(LastUpdatedSettingKey, new Dictionary<string, DateTime>());
-                lastUpdated[app.App.Key] = DateTime.Now;
-                _settings.SetUserSetting(LastUpdatedSettingKey, lastUpdated);
+                RecordUpdate(app);
                 updated = true;
             }
         }
@@ -105,33 +109,37 @@ public abstract class UpdatableAppsViewModel : AppsViewModelBase
 
     protected abstract AppModelBase CreateRow(DetectedApp app, AppSettingsModel appSettings);
 
+    private static bool IsCandidate(AppModelBase app, AutomaticUpdateCandidate candidate)
+        => app.HasUpdate && app.App.Version == candidate.InstalledVersion
+            && app.SoftwareInstaller!.Entry.Id.ToString(CultureInfo.InvariantCulture) == candidate.AppId;
+
+    private void RecordUpdate(AppModelBase app)
+    {
+        app.AppSettings.LastUpdated = DateTime.Now;
+        var lastUpdated = _settings.GetUserSetting(LastUpdatedSettingKey, new Dictionary<string, DateTime>());
+        lastUpdated[app.App.Key] = DateTime.Now;
+        _settings.SetUserSetting(LastUpdatedSettingKey, lastUpdated);
+    }
+
     private async Task RefreshListAsync(CancellationToken cancellationToken)
     {
-        IsBusy = true;
+        var lastUpdated = _settings.GetUserSetting(LastUpdatedSettingKey, new Dictionary<string, DateTime>());
+        var found = await Task.Run(DetectApps, cancellationToken);
+        _apps.Clear();
+        foreach (var app in found.OrderBy(app => app.Name, StringComparer.CurrentCultureIgnoreCase))
+            _apps.Add(CreateRow(app, new AppSettingsModel { LastUpdated = lastUpdated.TryGetValue(app.Key, out var date) ? date : null }));
+
         try
         {
-            var lastUpdated = _settings.GetUserSetting(LastUpdatedSettingKey, new Dictionary<string, DateTime>());
-            var found = await Task.Run(DetectApps, cancellationToken);
-            _apps.Clear();
-            foreach (var app in found.OrderBy(app => app.Name, StringComparer.CurrentCultureIgnoreCase))
-                _apps.Add(CreateRow(app, new AppSettingsModel { LastUpdated = lastUpdated.TryGetValue(app.Key, out var date) ? date : null }));
-
-            try
-            {
-                var entries = await Catalogue.GetAllAsync(cancellationToken);
-                foreach (var row in _apps)
-                    row.SetCatalogueEntry(CatalogueMatcher.Match(row.App, entries));
-            }
-            catch (Exception exception) when (IsServiceFailure(exception) && !cancellationToken.IsCancellationRequested)
-            {
-                Logger.LogWarning(exception, "The catalogue could not be reached to match the apps.");
-                foreach (var row in _apps)
-                    row.SWStatus.Set(SWPackageStatus.ServerError);
-            }
+            var entries = await Catalogue.GetAllAsync(cancellationToken);
+            foreach (var row in _apps)
+                row.SetCatalogueEntry(CatalogueMatcher.Match(row.App, entries));
         }
-        finally
+        catch (Exception exception) when (IsServiceFailure(exception) && !cancellationToken.IsCancellationRequested)
         {
-            IsBusy = false;
+            Logger.LogWarning(exception, "The catalogue could not be reached to match the apps.");
+            foreach (var row in _apps)
+                row.SWStatus.Set(SWPackageStatus.ServerError);
         }
     }
 }

@@ -12,7 +12,8 @@ public sealed class AttentionRetainingAutomaticUpdateRunPresenter(
     public void Present(AutomaticUpdateRunRecord run)
     {
         ArgumentNullException.ThrowIfNull(run);
-        if (run.Exit is ScheduledRunExit.NeedsAttention or ScheduledRunExit.Failed)
+        if (run.Exit is ScheduledRunExit.NeedsAttention or ScheduledRunExit.Failed
+            || run.Items.Any(item => item.Outcome == AutomaticUpdateOutcome.UpdatedRestartPending))
             keepOpenForAttention();
         sink.ShowAutomaticUpdateRun(run, notify());
     }

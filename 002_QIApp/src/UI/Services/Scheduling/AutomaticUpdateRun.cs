@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using QI.App.Models;
 using QI.App.UI.ViewModels;
 using QI.PrivilegedOperations;
 
@@ -6,8 +7,9 @@ namespace QI.App.UI.Services;
 
 /// <summary>
 /// One automatic update run: asks the installed and portable app lists of the selection for the
-/// apps with updates and, unless the run only checks, downloads each installer and has the host
-/// run it elevated. The run is recorded and presented, also when an update fails or it is cancelled.
+/// apps with updates and, unless the run only checks, has the list install each update as its own
+/// update does, elevated through the host, and record them. The run is recorded and presented, also
+/// when an update fails or it is cancelled.
 /// </summary>
 public sealed class AutomaticUpdateRun(
     IInstalledAppsViewModel installedApps,
@@ -31,12 +33,12 @@ public sealed class AutomaticUpdateRun(
             if (selection.IsCheckOnly || scopes.HasFlag(ScheduledUpdateScopes.InstalledApps))
             {
                 var found = await installedApps.FindUpdatesAsync(cancellationToken);
-                await UpdateAsync(found, false, installedApps.DownloadInstallerAsync);
+                await UpdateAsync(found, false, installedApps.InstallUpdateAsync, installedApps.RecordUpdatesAsync);
             }
             if (selection.IsCheckOnly || scopes.HasFlag(ScheduledUpdateScopes.PortableApps))
             {
                 var found = await portableApps.FindUpdatesAsync(cancellationToken);
-                await UpdateAsync(found, true, portableApps.DownloadInstallerAsync);
+                await UpdateAsync(found, true, portableApps.InstallUpdateAsync, portableApps.RecordUpdatesAsync);
             }
             exit = items.Any(item => item.Outcome == AutomaticUpdateOutcome.Failed)
                 ? ScheduledRunExit.NeedsAttention
@@ -62,30 +64,35 @@ public sealed class AutomaticUpdateRun(
         async Task UpdateAsync(
             IReadOnlyList<AutomaticUpdateCandidate> candidates,
             bool isPortable,
-            Func<AutomaticUpdateCandidate, CancellationToken, Task<(string InstallerPath, string Arguments)>> downloadAsync)
+            Func<AutomaticUpdateCandidate, IPrivilegedHostHandoffClient, CancellationToken, Task<PrivilegedExecutionResult>> installAsync,
+            Func<IReadOnlyList<AutomaticUpdateCandidate>, Task> recordAsync)
         {
+            var installed = new List<AutomaticUpdateCandidate>();
             foreach (var candidate in candidates)
             {
                 var outcome = selection.IsCheckOnly
                     ? AutomaticUpdateOutcome.Found
-                    : await InstallAsync(candidate, downloadAsync);
+                    : await InstallAsync(candidate, installAsync);
                 items.Add(new(candidate, isPortable, outcome));
+                if (outcome is AutomaticUpdateOutcome.Updated or AutomaticUpdateOutcome.UpdatedRestartPending)
+                    installed.Add(candidate);
             }
+            if (installed.Count > 0)
+                await recordAsync(installed);
         }
 
         async Task<AutomaticUpdateOutcome> InstallAsync(
             AutomaticUpdateCandidate candidate,
-            Func<AutomaticUpdateCandidate, CancellationToken, Task<(string InstallerPath, string Arguments)>> downloadAsync)
+            Func<AutomaticUpdateCandidate, IPrivilegedHostHandoffClient, CancellationToken, Task<PrivilegedExecutionResult>> installAsync)
         {
             try
             {
-                var (installerPath, arguments) = await downloadAsync(candidate, cancellationToken);
-                var result = await privilegedHost.RunElevatedAsync(installerPath, arguments, cancellationToken);
+                var result = await installAsync(candidate, privilegedHost, cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
-                if (result is { Outcome: PrivilegedExecutionOutcome.Completed, ExitCode: 0 })
+                if (SWInstallerModel.IsInstalled(result))
                 {
                     logger.LogInformation("Automatic update of {AppId} to {Version} installed.", candidate.AppId, candidate.AvailableVersion);
-                    return AutomaticUpdateOutcome.Updated;
+                    return SWInstallerModel.IsRestartPending(result) ? AutomaticUpdateOutcome.UpdatedRestartPending : AutomaticUpdateOutcome.Updated;
                 }
                 logger.LogWarning(
                     "Automatic update of {AppId} to {Version} failed: {Outcome}, exit code {ExitCode}, {Error}.",

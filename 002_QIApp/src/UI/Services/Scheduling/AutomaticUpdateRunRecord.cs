@@ -9,6 +9,8 @@ public enum AutomaticUpdateOutcome
     Found,
     Updated,
     Failed,
+    /// <summary>Updated; Windows must restart to finish the install.</summary>
+    UpdatedRestartPending,
 }
 
 /// <summary>One app an automatic update run found with an update, from the installed or the portable list.</summary>
