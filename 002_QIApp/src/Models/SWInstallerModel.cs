@@ -68,11 +68,14 @@ public sealed partial class SWInstallerModel(CatalogueEntry entry, CatalogueInst
     /// the entry has none of that kind.
     /// </summary>
     public static SWInstallerModel? Choose(CatalogueEntry entry, bool portable, string? platform, string? language)
-        => entry.Installers.Select(installer => new SWInstallerModel(entry, installer))
-            .Where(installer => installer.IsPortable == portable)
+        => Offered(entry, portable)
             .OrderByDescending(installer => installer.Platform == platform)
             .ThenByDescending(installer => installer.Language == language)
             .FirstOrDefault();
+
+    /// <summary>The entry's installers, or its portable packages as <paramref name="portable"/> asks.</summary>
+    public static IEnumerable<SWInstallerModel> Offered(CatalogueEntry entry, bool portable)
+        => entry.Installers.Select(installer => new SWInstallerModel(entry, installer)).Where(installer => installer.IsPortable == portable);
 
     /// <summary>
     /// Installs the downloaded <paramref name="file"/>: a portable package is unpacked into

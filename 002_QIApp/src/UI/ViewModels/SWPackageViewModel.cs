@@ -43,7 +43,7 @@ public partial class SWPackageViewModel : ObservableObject, ISWInstallerViewMode
         Publisher = entry.Publisher ?? string.Empty;
         Category = category;
         // The choices are those the entry's installers offer.
-        var installers = entry.Installers.Select(installer => new SWInstallerModel(entry, installer)).Where(installer => !installer.IsPortable).ToList();
+        var installers = SWInstallerModel.Offered(entry, false).ToList();
         AvailablePlatforms = [.. installers.Select(installer => installer.Platform).OfType<string>().Distinct().Select(platform => new PlatformChoice(PlatformText(platform), platform))];
         AvailableLanguageCultures = [.. installers.Select(installer => installer.Language).OfType<string>().Distinct().Select(CultureInfo.GetCultureInfo)];
         SelectedPlatformType = SelectedInstall?.Platform ?? string.Empty;
