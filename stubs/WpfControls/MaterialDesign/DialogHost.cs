@@ -1,6 +1,6 @@
 // Stands in for MaterialDesignThemes' DialogHost: shows DialogContent above the window's content (in
 // the window's adorner layer, over the host, behind a scrim) while IsOpen, and moves keyboard focus
-// into it when it opens; raises DialogOpened and DialogClosed when IsOpen changes.
+// into it when it opens, back to the element that held it when it closes; raises DialogOpened and DialogClosed when IsOpen changes.
 using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
@@ -19,6 +19,7 @@ public class DialogHost : ContentControl
         nameof(DialogContent), typeof(object), typeof(DialogHost));
 
     private DialogAdorner? _dialog;
+    private IInputElement? _focusBeforeOpen;
 
     static DialogHost()
         => DefaultStyleKeyProperty.OverrideMetadata(typeof(DialogHost), new FrameworkPropertyMetadata(typeof(DialogHost)));
@@ -59,9 +60,14 @@ public class DialogHost : ContentControl
         _dialog ??= new DialogAdorner(this);
         var shown = VisualTreeHelper.GetParent(_dialog) is not null;
         if (!open && shown)
+        {
             layer.Remove(_dialog);
+            if (_focusBeforeOpen is not null)
+                Keyboard.Focus(_focusBeforeOpen);
+        }
         if (!open || shown)
             return;
+        _focusBeforeOpen = Keyboard.FocusedElement;
         layer.Add(_dialog);
         // Once it is laid out, focus goes to the dialog's first control, so keys reach the dialog.
         Dispatcher.BeginInvoke(DispatcherPriority.Input, () => _dialog.MoveFocus(new TraversalRequest(FocusNavigationDirection.First)));

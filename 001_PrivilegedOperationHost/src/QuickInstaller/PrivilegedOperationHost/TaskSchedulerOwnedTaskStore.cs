@@ -69,7 +69,9 @@ internal sealed class TaskSchedulerOwnedTaskStore(OwnedTaskConfigurationContext 
                 ? DateTime.ParseExact(trigger.StartBoundary, "s", CultureInfo.InvariantCulture)
                 : (DateTime?)null;
             var owner = new RawSecurityDescriptor(task.GetSecurityDescriptorSddlForm(SecurityInfos.Owner)).Owner?.Value;
-            return OwnedTaskReadback.Owned(
+            // Setup's released task beside the user's starts the client a second time.
+            using var released = _service.GetTask("\\" + _identity.ReleasedTaskRootName + "\\" + TaskName(kind));
+            var readback = OwnedTaskReadback.Owned(
                 new OwnedTaskDefinition(
                     kind,
                     _folderPath,
@@ -92,6 +94,7 @@ internal sealed class TaskSchedulerOwnedTaskStore(OwnedTaskConfigurationContext 
                     start is { } time ? time.Hour * 60 + time.Minute : null,
                     definition.Settings.RunOnlyIfIdle),
                 string.Equals(owner, context.UserSid, StringComparison.OrdinalIgnoreCase));
+            return released is null ? readback : readback with { Reason = "Setup's released task is still registered." };
         }
         catch (Exception exception) when (exception is COMException or UnauthorizedAccessException or IOException)
         {

@@ -35,7 +35,9 @@ public sealed class SettingsOwnedTaskConfigurationStore(
             autoStart,
             daily is { TaskDefinition: null, RequiresRepair: true }
                 ? OwnedTaskReadback.Unavailable(OwnedTaskKind.DailyUpdates, "The scheduled-update task could not be read.")
-                : ToReadback(OwnedTaskKind.DailyUpdates, daily.TaskDefinition));
+                : daily.RequiresRepair
+                    ? ToReadback(OwnedTaskKind.DailyUpdates, daily.TaskDefinition) with { Reason = "The scheduled-update task needs repair." }
+                    : ToReadback(OwnedTaskKind.DailyUpdates, daily.TaskDefinition));
     }
 
     public void Write(OwnedTaskDefinition definition)
