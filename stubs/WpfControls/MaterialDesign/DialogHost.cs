@@ -1,6 +1,7 @@
 // Stands in for MaterialDesignThemes' DialogHost: shows DialogContent above the window's content (in
 // the window's adorner layer, over the host, behind a scrim) while IsOpen, and moves keyboard focus
-// into it when it opens, back to the element that held it when it closes; raises DialogOpened and DialogClosed when IsOpen changes.
+// into it when it opens and back to the element that held it when it closes; raises DialogOpened
+// and DialogClosed when IsOpen changes.
 using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;

@@ -35,9 +35,8 @@ public sealed class SettingsOwnedTaskConfigurationStore(
             autoStart,
             daily is { TaskDefinition: null, RequiresRepair: true }
                 ? OwnedTaskReadback.Unavailable(OwnedTaskKind.DailyUpdates, "The scheduled-update task could not be read.")
-                : daily.RequiresRepair
-                    ? ToReadback(OwnedTaskKind.DailyUpdates, daily.TaskDefinition) with { Reason = "The scheduled-update task needs repair." }
-                    : ToReadback(OwnedTaskKind.DailyUpdates, daily.TaskDefinition));
+                : ToReadback(OwnedTaskKind.DailyUpdates, daily.TaskDefinition)
+                    with { Reason = daily.RequiresRepair ? "The scheduled-update task needs repair." : null });
     }
 
     public void Write(OwnedTaskDefinition definition)
