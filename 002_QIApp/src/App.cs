@@ -1514,9 +1514,24 @@ public sealed class App : Application, IDisposable
 			|| !TryParseSingleInstallerArgument(
 				arguments,
 				SetScheduledTimeArgumentPrefix,
-				out var scheduledTimeText))
+				out var scheduledTimeText)
+			|| !TryParseSingleInstallerArgument(
+				arguments,
+				SetScheduledIntervalDaysArgumentPrefix,
+				out var intervalText))
 		{
 			return false;
+		}
+
+		short? intervalDays = null;
+		if (intervalText is not null)
+		{
+			if (!short.TryParse(intervalText, NumberStyles.None, CultureInfo.InvariantCulture, out var parsedInterval)
+				|| parsedInterval <= 0)
+			{
+				return false;
+			}
+			intervalDays = parsedInterval;
 		}
 
 		TimeOnly? scheduledTime = null;
@@ -1559,7 +1574,8 @@ public sealed class App : Application, IDisposable
 			portableAutomaticUpdates,
 			scheduledTime,
 			onlyWhenIdle,
-			acceptanceRequests == 1);
+			acceptanceRequests == 1,
+			intervalDays);
 		// Any argument outside the known set rejects the whole handoff, so a typo is not
 		// half-applied.
 		if (arguments.Any(argument => argument != InstallerSettingDeltasArgument
@@ -1570,6 +1586,7 @@ public sealed class App : Application, IDisposable
 			&& !argument.StartsWith(SetScheduledUpdatesArgumentPrefix, StringComparison.Ordinal)
 			&& !argument.StartsWith(SetInstalledAutomaticUpdatesArgumentPrefix, StringComparison.Ordinal)
 			&& !argument.StartsWith(SetPortableAutomaticUpdatesArgumentPrefix, StringComparison.Ordinal)
+			&& !argument.StartsWith(SetScheduledIntervalDaysArgumentPrefix, StringComparison.Ordinal)
 			&& !argument.StartsWith(SetScheduledTimeArgumentPrefix, StringComparison.Ordinal)
 			&& !argument.StartsWith(SetScheduledOnlyWhenIdleArgumentPrefix, StringComparison.Ordinal)
 			&& !argument.StartsWith(OriginalUserSidArgumentPrefix, StringComparison.Ordinal)
@@ -2256,7 +2273,7 @@ public sealed class App : Application, IDisposable
 			deltas.ScheduledCheck ?? current?.Enabled ?? true,
 			deltas.UpdateInstalledApps ?? installedApps,
 			deltas.UpdatePortableApps ?? portableApps,
-			current?.DaysInterval is { } interval and > 0 ? interval : (short)1,
+			deltas.IntervalDays ?? (current?.DaysInterval is { } interval and > 0 ? interval : (short)1),
 			startBoundary,
 			deltas.OnlyWhenIdle ?? current?.RunOnlyIfIdle ?? true,
 			false);

@@ -55,14 +55,11 @@ public sealed class AppsGridCheckIconCell : DrawnAppsGridCell
                 return;
             }
 
+            var oldState = ToggleState;
             _owner.Toggle();
-            var data = _owner.DataContext as IAppIconChecked;
-            // The old state is reported as the opposite of the new one, since Toggle just flipped
-            // it.
-            RaisePropertyChangedEvent(
-                TogglePatternIdentifiers.ToggleStateProperty,
-                data?.IsChecked == true ? ToggleState.Off : ToggleState.On,
-                ToggleState);
+            // A row that ignores the toggle (browse-earlier, or selection locked) raises no event.
+            if (oldState != ToggleState)
+                RaisePropertyChangedEvent(TogglePatternIdentifiers.ToggleStateProperty, oldState, ToggleState);
         }
 
         public override object? GetPattern(PatternInterface patternInterface)

@@ -83,7 +83,7 @@ public sealed class AppsGridUpdateVersionCell : DrawnAppsGridCell
             DrawText(drawingContext, viewModel.SubmitAppButtonText, new Rect(_submitButtonBounds.Left + labelInset, _submitButtonBounds.Top, labelWidth, _submitButtonBounds.Height), foreground: pushButtonText);
             var arrowBounds = new Rect(_submitButtonBounds.Right - linkGap - arrowSize, _submitButtonBounds.Top + (_submitButtonBounds.Height - arrowSize) / 2, arrowSize, arrowSize);
             DrawExternalLinkArrow(drawingContext, arrowBounds, pushButtonText);
-            Cursor = Cursors.Arrow;
+            Cursor = _isSubmitEnabled && _isSubmitHovered ? Cursors.Hand : Cursors.Arrow;
             return;
         }
 

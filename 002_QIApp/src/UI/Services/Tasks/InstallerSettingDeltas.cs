@@ -12,7 +12,8 @@ public sealed record InstallerSettingDeltas(
     bool? UpdatePortableApps,
     TimeOnly? ScheduledTime,
     bool? OnlyWhenIdle,
-    bool EulaAccepted)
+    bool EulaAccepted,
+    short? IntervalDays = null)
 {
     /// <summary>True when any part of the daily-update schedule is changed.</summary>
     public bool HasScheduledUpdateDelta =>
@@ -20,5 +21,6 @@ public sealed record InstallerSettingDeltas(
         || UpdateInstalledApps.HasValue
         || UpdatePortableApps.HasValue
         || ScheduledTime.HasValue
-        || OnlyWhenIdle.HasValue;
+        || OnlyWhenIdle.HasValue
+        || IntervalDays.HasValue;
 }
