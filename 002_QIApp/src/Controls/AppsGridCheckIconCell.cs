@@ -40,8 +40,7 @@ public sealed class AppsGridCheckIconCell : DrawnAppsGridCell
         {
             get
             {
-                var data = _owner.DataContext as IAppIconChecked;
-                return data?.IsChecked == true ? ToggleState.On : ToggleState.Off;
+                return (_owner.DataContext as IAppIconChecked)?.IsChecked == true ? ToggleState.On : ToggleState.Off;
             }
         }
 

@@ -19,8 +19,7 @@ public sealed class AppsGridPublisherCell : DrawnAppsGridCell
     protected override void OnDataItemChanged()
     {
         base.OnDataItemChanged();
-        var url = GetDescriptionUrl();
-        ToolTip = url;
+        ToolTip = GetDescriptionUrl();
         Cursor = Cursors.Arrow;
         SetPublisherHovered(false);
     }

@@ -68,7 +68,7 @@ public sealed class AppsGridStatusCell : DrawnAppsGridCell
             var height = Math.Min(6d, Math.Max(0d, ActualHeight));
             var trackBounds = new Rect(0, Math.Max(0d, ActualHeight - height), Math.Max(0d, ActualWidth), height);
             drawingContext.DrawRoundedRectangle(track, null, trackBounds, 2, 2);
-            if (_status.ProgressInvisible)
+            if (_status.IsProgressIndeterminate)
             {
                 var indicatorWidth = Math.Max(20d, trackBounds.Width * 0.3d);
                 // The indicator cycles every 1200 ms; at 600 ms progress is 0.5.
@@ -94,9 +94,8 @@ public sealed class AppsGridStatusCell : DrawnAppsGridCell
             return;
         }
 
-        var indicator = StatusBrushes(_status.Status);
         var textLeft = 4d;
-        if (indicator is { } brushes)
+        if (StatusBrushes(_status.Status) is { } brushes)
         {
             var iconBounds = new Rect(3, Math.Max(0, (ActualHeight - 14) / 2), 14, 14);
             drawingContext.DrawEllipse(brushes.Background, null, new Point(iconBounds.Left + 7, iconBounds.Top + 7), 7, 7);
@@ -158,10 +157,9 @@ public sealed class AppsGridStatusCell : DrawnAppsGridCell
 
     private void UpdateProgressAnimation()
     {
-        var status = _status;
         // Only an indeterminate bar needs the timer; a determinate one redraws on property
         // changes.
-        if (status is not { ShowProgress: true, ProgressInvisible: true })
+        if (_status is not { ShowProgress: true, IsProgressIndeterminate: true })
         {
             StopProgressAnimation();
             return;

@@ -125,7 +125,7 @@ public abstract class DrawnAppsGridCell : System.Windows.Controls.Control
         bool isHovered,
         double? fontSize = null)
     {
-        var hoverColor = isHovered
+        var linkForeground = isHovered
             ? TryFindResource("QI.Brush.Action.Primary") as Brush ?? Foreground
             : Foreground;
         return DrawText(
@@ -133,7 +133,7 @@ public abstract class DrawnAppsGridCell : System.Windows.Controls.Control
             text,
             bounds,
             fontSize,
-            foreground: hoverColor,
+            foreground: linkForeground,
             textDecorations: TextDecorations.Underline);
     }
 

@@ -100,7 +100,7 @@ public abstract class OnlineChoiceCell : DrawnAppsGridCell
         // or selection state.
         if (_editor is not null && ReferenceEquals(_editor.DataContext, base.DataContext)) { SyncEditorDensity(); return; }
         RemoveEditor();
-        _editor = CreateEditor((SWPackageViewModel)base.DataContext);
+        _editor = CreateEditor(viewModel);
         _editor.DataContext = base.DataContext;
         // The editor is disabled while the host locks row selection; FallbackValue true keeps it
         // enabled when the path cannot resolve.

@@ -39,7 +39,7 @@ public sealed partial class SWStatusModel : ObservableObject
 
     /// <summary>True while the progress has no known percentage (an indeterminate bar).</summary>
     [ObservableProperty]
-    private bool _progressInvisible;
+    private bool _isProgressIndeterminate;
 
     [ObservableProperty]
     private double _percentage;
@@ -57,7 +57,7 @@ public sealed partial class SWStatusModel : ObservableObject
     public void SetProgress(SWPackageStatus status, double? percentage)
     {
         Status = status;
-        ProgressInvisible = percentage is null;
+        IsProgressIndeterminate = percentage is null;
         Percentage = percentage ?? 0;
         ShowProgress = true;
     }

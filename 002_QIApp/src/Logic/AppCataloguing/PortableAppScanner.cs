@@ -63,10 +63,10 @@ public static class PortableAppScanner
             if (reader.BaseStream.Length < 64 || reader.ReadUInt16() != 0x5A4D)
                 return null;
             reader.BaseStream.Position = 0x3C;
-            var header = reader.ReadInt32();
-            if (header < 0 || header + 6 > reader.BaseStream.Length)
+            var peHeaderOffset = reader.ReadInt32();
+            if (peHeaderOffset < 0 || peHeaderOffset + 6 > reader.BaseStream.Length)
                 return null;
-            reader.BaseStream.Position = header;
+            reader.BaseStream.Position = peHeaderOffset;
             if (reader.ReadUInt32() != 0x00004550)
                 return null;
             return reader.ReadUInt16() switch

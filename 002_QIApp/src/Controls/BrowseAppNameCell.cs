@@ -112,7 +112,7 @@ public sealed class BrowseAppNameCell : DrawnAppsGridCell
         base.OnRender(drawingContext);
         _publisherLinkBounds = Rect.Empty;
         // The earlier-results row draws nothing itself; its content is the button child.
-        if ((base.DataContext as SWPackageViewModel) is not { } viewModel || viewModel is BrowseEarlierResultsRow) return;
+        if (base.DataContext is not SWPackageViewModel viewModel || viewModel is BrowseEarlierResultsRow) return;
 
         double width = Math.Max(0, ActualWidth - 10);
         double top = viewModel.IsExtraDetailsVisible ? StackedLineTop : 0;

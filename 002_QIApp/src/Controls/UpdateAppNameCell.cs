@@ -59,14 +59,14 @@ public sealed partial class UpdateAppNameCell : DrawnAppsGridCell
         /// Automation clients call from other threads; Dispatcher.Invoke runs the menu changes on
         /// the UI thread and blocks until they finish.
         /// </summary>
-        public void Expand() => ((DispatcherObject)_cell!).Dispatcher.Invoke(() =>
+        public void Expand() => _cell.Dispatcher.Invoke(() =>
         {
-            if (Grid is { } grid && grid.RecordContextMenu is { } menu && ((FrameworkElement)_cell!).DataContext is { } row)
+            if (Grid is { } grid && grid.RecordContextMenu is { } menu && _cell.DataContext is { } row)
             {
                 // The row is selected first so the menu's commands act on the row being expanded
                 // rather than an earlier selection.
                 grid.SelectedItem = row;
-                ((FrameworkElement)menu).DataContext = new { SelectedItem = row };
+                menu.DataContext = new { SelectedItem = row };
                 // PlacementTarget is set before IsOpen so the menu opens at this cell and
                 // ExpandCollapseState can match it.
                 menu.PlacementTarget = _cell;
@@ -74,7 +74,7 @@ public sealed partial class UpdateAppNameCell : DrawnAppsGridCell
             }
         });
 
-        public void Collapse() => ((DispatcherObject)_cell!).Dispatcher.Invoke(() =>
+        public void Collapse() => _cell.Dispatcher.Invoke(() =>
         {
             var menu = Grid?.RecordContextMenu;
             // Closes the menu only when this cell owns it, so collapsing one row never closes a
@@ -190,7 +190,7 @@ public sealed partial class UpdateAppNameCell : DrawnAppsGridCell
     private bool TryGetPublisherLink([NotNullWhen(true)] out IUpdateSWInstallerViewModel? viewModel, [NotNullWhen(true)] out string? url)
     {
         viewModel = base.DataContext as IUpdateSWInstallerViewModel;
-        url = (viewModel as ISWInstallerItem)?.SoftwareInstaller?.DescriptionUrl;
+        url = viewModel?.SoftwareInstaller?.DescriptionUrl;
         // A link needs a valid URL that the view model's command also accepts; both hover and
         // click use this single test.
         return url.IsValidUrl(true) && viewModel!.OpenInternetCommand.CanExecute(url);
