@@ -25,7 +25,6 @@ using QI.App.UI.Logging;
 using QI.Models.Shared;
 using Microsoft.Extensions.Logging;
 using Action = System.Action;
-using QI.App.Views;
 
 namespace QI.App.Views;
 
@@ -149,8 +148,7 @@ public sealed partial class MainWindow : MetroWindow, IDisposable
         try
         {
             var product = "QuickInstaller";
-            var versionFormatted = AppVariables.AppDisplayVersion;
-            Title = $"{ClientBuildIdentity.FormatMainWindowTitle(product, versionFormatted)}";
+            Title = ClientBuildIdentity.FormatMainWindowTitle(product, AppVariables.AppDisplayVersion);
             Icon = ImageHelper.GetResourceImage("QuickInstaller", "Resources/App.png");
             _viewModel.Logger.LogDebug("Main Window initialized.");
         }
@@ -562,9 +560,7 @@ public sealed partial class MainWindow : MetroWindow, IDisposable
             return;
         }
 
-        var uiElement = (UIElement)VisualTreeHelper.GetChild((DependencyObject)sender, 0);
-
-        _uiElementHolder = uiElement;
+        _uiElementHolder = (UIElement)VisualTreeHelper.GetChild((DependencyObject)sender, 0);
     }
 
     private void DialogHost_MouseUp(object sender, MouseButtonEventArgs e)

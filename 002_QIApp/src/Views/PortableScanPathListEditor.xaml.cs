@@ -35,10 +35,10 @@ public partial class PortableScanPathListEditor : UserControl
 
         // Commit by whichever route removes the editors: unloading the control, or losing the
         // keyboard focus.
-        this.Unloaded += ( _, _ ) => this.Editor?.Commit();
+        this.Unloaded += ( _, _ ) => this.ViewModel?.Commit();
         // Focus leaving the whole subtree commits even when no LostKeyboardFocus reaches this
         // control for it.
-        this.IsKeyboardFocusWithinChanged += ( _, e ) => { if( e.NewValue is Boolean focused && !focused ) this.Editor?.Commit(); };
+        this.IsKeyboardFocusWithinChanged += ( _, e ) => { if( e.NewValue is Boolean focused && !focused ) this.ViewModel?.Commit(); };
         // handledEventsToo makes the handler run even when an inner editor already marked the
         // focus event handled.
         this.AddHandler( LostKeyboardFocusEvent, new KeyboardFocusChangedEventHandler( this.OnLostKeyboardFocus ), handledEventsToo: true );
@@ -59,7 +59,7 @@ public partial class PortableScanPathListEditor : UserControl
         set => this.SetValue( ResetCommandProperty, value );
     }
 
-    private IPortableScanPathListViewModel? Editor => this.DataContext as IPortableScanPathListViewModel;
+    private IPortableScanPathListViewModel? ViewModel => this.DataContext as IPortableScanPathListViewModel;
 
     private void OnDataContextChanged( Object sender, DependencyPropertyChangedEventArgs e )
     {
@@ -70,9 +70,9 @@ public partial class PortableScanPathListEditor : UserControl
             old.FocusRequested -= this.OnFocusRequested;
         }
 
-        if( e.NewValue is IPortableScanPathListViewModel editor )
+        if( e.NewValue is IPortableScanPathListViewModel viewModel )
         {
-            editor.FocusRequested += this.OnFocusRequested;
+            viewModel.FocusRequested += this.OnFocusRequested;
         }
     }
 
@@ -100,7 +100,7 @@ public partial class PortableScanPathListEditor : UserControl
 
     private void OnLostKeyboardFocus( Object sender, KeyboardFocusChangedEventArgs e )
     {
-        if( this.Editor is not { } editor )
+        if( this.ViewModel is not { } viewModel )
         {
             return;
         }
@@ -109,21 +109,21 @@ public partial class PortableScanPathListEditor : UserControl
         // moving within one row's elements reports nothing.
         if( RowOf( e.OldFocus ) is { } departed && !ReferenceEquals( departed, RowOf( e.NewFocus ) ) )
         {
-            editor.RowLostFocus( departed );
+            viewModel.RowLostFocus( departed );
         }
 
         // Focus that stayed inside the editor is navigation between its editors, not a
         // departure, so nothing is committed then.
         if( e.NewFocus is not Visual into || !this.IsAncestorOf( into ) )
         {
-            editor.Commit();
+            viewModel.Commit();
         }
     }
 
     private static void OnPreviewKeyDown( Object sender, KeyEventArgs e )
     {
         // Return pressed inside an editor is swallowed.
-        if( e.Key is Key.Return && ( e.OriginalSource as DependencyObject ) is TextBox )
+        if( e.Key is Key.Return && e.OriginalSource is TextBox )
         {
             e.Handled = true;
         }

@@ -1,4 +1,3 @@
-using System.Security.Policy;
 using System.Windows;
 using System.Windows.Controls;
 
