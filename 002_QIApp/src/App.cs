@@ -173,10 +173,8 @@ public sealed class App : Application, IDisposable
 				return;
 			if (exitCode is (int)ScheduledRunExit.NeedsAttention or (int)ScheduledRunExit.Failed)
 				_scheduledLifetime!.KeepOpenForAttention();
-			var mainViewModel = _vmLocator!.Main;
-			var mainWindow = _mainWindow;
-			await mainViewModel.PresentPendingBlockingConditionsAsync(
-				mainWindow is { IsVisible: true, IsActive: true, WindowState: not WindowState.Minimized });
+			await _vmLocator!.Main.PresentPendingBlockingConditionsAsync(
+				_mainWindow is { IsVisible: true, IsActive: true, WindowState: not WindowState.Minimized });
 			var activity = Ioc.Default.GetRequiredService<IForegroundActivityGate>();
 			// The exit check runs twice: once before waiting for the IPC acknowledgement and again
 			// after it, because the user or another run may have become active during the wait.
@@ -656,8 +654,7 @@ public sealed class App : Application, IDisposable
 
 		try
 		{
-			var privilegedExitCode = await HandlePrivilegedLaunchAsync(e.Args, cts.Token);
-			if (privilegedExitCode is { } exitCode)
+			if (await HandlePrivilegedLaunchAsync(e.Args, cts.Token) is { } exitCode)
 			{
 				Shutdown(exitCode);
 				return;
@@ -923,8 +920,7 @@ public sealed class App : Application, IDisposable
 
 	internal static (string Title, string Message) DescribePrivilegedLaunchFailure(Exception exception)
 	{
-		var title = Loc.Get("Startup.FailureTitle");
-		return (title, exception is PrivilegedLaunchHandoffException { Failure: PrivilegedLaunchHandoffFailure.OwnerUnavailable }
+		return (Loc.Get("Startup.FailureTitle"), exception is PrivilegedLaunchHandoffException { Failure: PrivilegedLaunchHandoffFailure.OwnerUnavailable }
 			? Loc.Get("Startup.ElevatedLaunchNoNormalWindow")
 			: Loc.Get("Startup.ElevatedLaunchHandoffFailed"));
 	}
@@ -1763,9 +1759,9 @@ public sealed class App : Application, IDisposable
 					throw new InvalidOperationException("The AutoStart task remained after explicit removal.");
 				return;
 			}
-			var currentStore = new InstallerAutoStartRegistration(store);
-			_resources.Add(currentStore);
-			currentStore.Reconcile(desiredState == OwnedTaskDesiredState.Enabled);
+			var registration = new InstallerAutoStartRegistration(store);
+			_resources.Add(registration);
+			registration.Reconcile(desiredState == OwnedTaskDesiredState.Enabled);
 			// The readback must match the requested enabled state exactly; a missing task also
 			// fails.
 			if (store.Load()?.Enabled != (desiredState == OwnedTaskDesiredState.Enabled))
@@ -1839,13 +1835,13 @@ public sealed class App : Application, IDisposable
 					1,
 					720,
 					false)).AutoStart;
-			var workingDirectory = released
+			var folderName = released
 				? productIdentity.ReleasedTaskRootName
 				: productIdentity.TaskRootName + " User";
 			// The released task runs with "/MINIMIZED"; the user task uses the policy's arguments.
 			return new ApplicationTask(released, desired.Author, desired.TaskName, desired.Description, released
 				? "/MINIMIZED"
-				: desired.Arguments, true, desired.ExecutablePath, desired.WorkingDirectory, workingDirectory)
+				: desired.Arguments, true, desired.ExecutablePath, desired.WorkingDirectory, folderName)
 			{
 				AppTask = new AppTaskDefinition
 				{
@@ -1908,7 +1904,7 @@ public sealed class App : Application, IDisposable
 		public PrivilegedExecutionResult ReconcileInstallerTasks(InstallerSettingDeltas deltas)
 		{
 			ArgumentNullException.ThrowIfNull(deltas);
-			var context = AutomaticUpdateRunPath.FromApplicationDirectory(
+			var runPath = AutomaticUpdateRunPath.FromApplicationDirectory(
 				AppStartupInfo.ApplicationPath);
 			var executablePath = AppStartupInfo.ExecutablePath;
 			var productIdentity = new AutomaticUpdateProductIdentity("QuickInstaller", executablePath);
@@ -1924,7 +1920,7 @@ public sealed class App : Application, IDisposable
 			var dailyOptions = CreateInstallerAutomaticUpdateTaskOptions(
 				deltas,
 				dailyRegistration,
-				context);
+				runPath);
 			// An absent AutoStart delta keeps the task as is; the daily task is changed only when
 			// the deltas touch scheduled updates.
 			var desiredChoices = new OwnedTaskConfigurationChoices(
@@ -1944,7 +1940,7 @@ public sealed class App : Application, IDisposable
 				checked((int)dailyOptions.StartBoundary.TimeOfDay.TotalMinutes),
 				dailyOptions.OnlyWhenIdle);
 			var autoStart = ReadAutoStartForAuthority();
-			var daily = ReadDailyUpdatesForAuthority(dailyRegistration, context);
+			var daily = ReadDailyUpdatesForAuthority(dailyRegistration, runPath);
 			var readback = new OwnedTaskConfigurationReadback(autoStart.Readback, daily.Readback);
 			return ExecuteInstallerTaskReconciliation(
 				desiredChoices,
@@ -2409,12 +2405,12 @@ public sealed class App : Application, IDisposable
 		base.OnSessionEnding(e);
 	}
 
-	private static void ExitAppOnStartup(int errorCode)
+	private static void ExitAppOnStartup(int exitCode)
 	{
 		IsAppShutdownStarted = true;
 		(Application.Current as App)?.Dispose();
-		Current?.Shutdown(errorCode);
-		Environment.Exit(errorCode);
+		Current?.Shutdown(exitCode);
+		Environment.Exit(exitCode);
 	}
 
 	private void CompleteWpfExit(ExitEventArgs e) => base.OnExit(e);

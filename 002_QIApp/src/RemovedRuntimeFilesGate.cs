@@ -27,7 +27,7 @@ internal sealed class RemovedRuntimeFilesGate
     private int _claimed;
 
     /// <summary>
-    /// Tells whether an exception chain contains the rootless runtime file trap.
+    /// Tells whether an exception chain contains the missing runtime file trap.
     /// </summary>
     internal static Boolean IsMissingRuntimeFile( Exception exception )
         => IsMissingRuntimeFile(
@@ -118,7 +118,7 @@ internal sealed class RemovedRuntimeFilesGate
     }
 
     /// <summary>
-    /// Handles a throwing exception when it is the rootless runtime file trap.
+    /// Handles a throwing exception when it is the missing runtime file trap.
     /// </summary>
     /// <param name="exception">The diagnosed exception. It must not be null.</param>
     /// <param name="logger">The persisted diagnostics sink, or null.</param>
