@@ -196,7 +196,7 @@ public sealed partial class MainWindow : MetroWindow, IDisposable
         // Re-entry guard for exit. The first close with pending settings changes is cancelled, the
         // changes are committed, and then Close is called again. The _settingsCommittedForExit
         // flag lets that second call through, so a failed commit cannot block exit forever.
-        if (e.Cancel || _settingsCommittedForExit || _viewModel is not { HasPendingSettingsWorkspaceTaskChanges: true } viewModel)
+        if (e.Cancel || _settingsCommittedForExit || _viewModel is not { HasPendingSettingsWorkspaceChanges: true } viewModel)
         {
             return;
         }

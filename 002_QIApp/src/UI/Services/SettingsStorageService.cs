@@ -1,5 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using QI.App.UI.Analytics;
+using QI.App.UI.Diagnostics;
 
 namespace QI.App.UI.Services;
 
@@ -33,11 +35,11 @@ public sealed class SettingsStorageService(string filePath)
     {
         ArgumentNullException.ThrowIfNull(deltas);
         if (deltas.DiagnosticSharing is { } diagnosticSharing)
-            storage.SetUserSetting<bool?>("DiagnosticSharing", diagnosticSharing);
+            storage.SetUserSetting<bool?>(DiagnosticReportQueue.ConsentSetting, diagnosticSharing);
         if (deltas.UsageAnalytics is { } usageAnalytics)
-            storage.SetUserSetting<bool?>("UsageAnalytics", usageAnalytics);
+            storage.SetUserSetting<bool?>(SettingsAnalyticsConsentSource.ConsentSetting, usageAnalytics);
         if (deltas.EulaAccepted)
-            storage.SetUserSetting<string?>("AcceptedEulaRevision", acceptedEulaRevision());
+            storage.SetUserSetting<string?>(EulaAcceptanceService.AcceptedRevisionSetting, acceptedEulaRevision());
     }
 
     /// <summary>The stored value, or <paramref name="defaultValue"/> when it is missing or unreadable.</summary>

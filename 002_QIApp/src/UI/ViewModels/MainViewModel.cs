@@ -89,7 +89,7 @@ public sealed partial class MainViewModel : ObservableObject, IAutomaticUpdateRu
 
     public IPortableAppsViewModel PortableAppsVM => Ioc.Default.GetRequiredService<IPortableAppsViewModel>();
 
-    public bool HasPendingSettingsWorkspaceTaskChanges => _settingsVM.HasPendingTaskChanges || _settingsVM.SettingsChanged;
+    public bool HasPendingSettingsWorkspaceChanges => _settingsVM.HasPendingTaskChanges || _settingsVM.SettingsChanged;
 
     partial void OnSelectedMenuItemChanged(MenuItemModel? value)
     {

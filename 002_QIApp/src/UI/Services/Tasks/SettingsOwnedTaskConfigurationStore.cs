@@ -83,7 +83,7 @@ public sealed class SettingsOwnedTaskConfigurationStore(
     {
         if (task is null)
             return OwnedTaskReadback.Absent(kind);
-        var daily = task.StartBoundary is { } start && task.TriggerEnabled ? start : (DateTime?)null;
+        var dailyStart = task.StartBoundary is { } start && task.TriggerEnabled ? start : (DateTime?)null;
         return OwnedTaskReadback.Owned(
             new OwnedTaskDefinition(
                 kind,
@@ -98,10 +98,10 @@ public sealed class SettingsOwnedTaskConfigurationStore(
                 task.RunLevel == TaskRunLevel.Highest ? OwnedTaskRunLevel.Highest : OwnedTaskRunLevel.Limited,
                 task.PrincipalUserId ?? task.UserId ?? string.Empty,
                 task.RunAtLogon && task.TriggerEnabled ? OwnedTaskTriggerKind.Logon
-                    : daily is not null ? OwnedTaskTriggerKind.Daily
+                    : dailyStart is not null ? OwnedTaskTriggerKind.Daily
                     : OwnedTaskTriggerKind.None,
-                daily is null ? null : task.DaysInterval,
-                daily is { } time ? time.Hour * 60 + time.Minute : null,
+                dailyStart is null ? null : task.DaysInterval,
+                dailyStart is { } time ? time.Hour * 60 + time.Minute : null,
                 task.RunOnlyIfIdle),
             string.Equals(task.OwnerSid, context.UserSid, StringComparison.OrdinalIgnoreCase));
     }
