@@ -14,7 +14,7 @@ public static class QIWebServiceHost
     public const string DefaultUrl = "http://127.0.0.1:5080";
     public const string ReceivedFileName = "received.jsonl";
 
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     public static WebApplication Create(string[] args)
     {
@@ -24,8 +24,8 @@ public static class QIWebServiceHost
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
 
-        var catalogue = JsonSerializer.Deserialize<CatalogueApp[]>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "catalogue.json")), Json) ?? [];
-        var received = Path.Combine(app.Configuration["DataDirectory"] ?? Directory.GetCurrentDirectory(), ReceivedFileName);
+        var catalogue = JsonSerializer.Deserialize<CatalogueApp[]>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "catalogue.json")), JsonOptions) ?? [];
+        var receivedPath = Path.Combine(app.Configuration["DataDirectory"] ?? Directory.GetCurrentDirectory(), ReceivedFileName);
         var receivedLock = new SemaphoreSlim(1, 1);
 
         app.MapGet("/api/catalogue", (int? category, int? skip, int? take) => catalogue
@@ -38,12 +38,12 @@ public static class QIWebServiceHost
 
         void Keep(string path, string kind) => app.MapPost(path, async (JsonElement body) =>
         {
-            var line = JsonSerializer.Serialize(new { kind, receivedAt = DateTimeOffset.UtcNow, body }, Json);
+            var line = JsonSerializer.Serialize(new { kind, receivedAt = DateTimeOffset.UtcNow, body }, JsonOptions);
             await receivedLock.WaitAsync();
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(received)!);
-                await File.AppendAllTextAsync(received, line + "\n");
+                Directory.CreateDirectory(Path.GetDirectoryName(receivedPath)!);
+                await File.AppendAllTextAsync(receivedPath, line + "\n");
             }
             finally
             {

@@ -6,7 +6,7 @@ namespace QuickInstaller.Tests.OwnedTasks;
 
 public sealed class InstallerSettingStorageTests : IDisposable
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "qi-issue5-" + Guid.NewGuid().ToString("N"));
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "qi-installer-settings-" + Guid.NewGuid().ToString("N"));
 
     public void Dispose()
     {
